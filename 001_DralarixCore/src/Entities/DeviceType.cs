@@ -1,0 +1,12 @@
+namespace Dralarix.Core.Entities;
+
+public class DeviceType
+{
+    /// <summary>
+    /// Lookup for device categories; orders point here through DeviceTypeId.
+    /// </summary>
+    public int Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+
+    public ICollection<DeviceOrder> Devices { get; set; } = new List<DeviceOrder>();
+}

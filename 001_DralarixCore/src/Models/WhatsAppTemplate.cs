@@ -1,0 +1,15 @@
+namespace Dralarix.Core.Models;
+
+/// <summary>
+/// Customer message kinds, each rendered by BuildMessage.
+/// </summary>
+public enum WhatsAppTemplate
+{
+    DeviceReceived,
+    RepairCompleted,
+    RepairFailed,
+    PickupReminder,
+    Feedback,
+    ApprovalRequest,
+    AdditionalFault,
+}
