@@ -19,10 +19,10 @@ public class SettingsService : ISettingsService
         _contextFactory = contextFactory;
     }
 
-    public async Task<AppSettings> GetAsync(bool refresh = false, CancellationToken cancellationToken = default)
+    public async Task<AppSettings> GetAsync(bool forceRefresh = false, CancellationToken cancellationToken = default)
     {
         // Returns the cached instance unless a refresh is requested.
-        if (_cache is not null && !refresh)
+        if (_cache is not null && !forceRefresh)
             return _cache;
 
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);

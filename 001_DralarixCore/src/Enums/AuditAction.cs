@@ -7,5 +7,7 @@ public enum AuditAction
     /// <summary>
     /// Covers actions that are neither a row modification nor a deletion.
     /// </summary>
-    Event = 2
+    Event = 2,
+    /// <summary>A new row.</summary>
+    Created = 3
 }

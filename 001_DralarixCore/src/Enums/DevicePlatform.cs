@@ -9,11 +9,11 @@ namespace Dralarix.Core.Enums
         /// <summary>
         /// All marks items shared by every platform; it is not a device type.
         /// </summary>
-        All,      // هواتف + لوحي + حواسيب وماك
-        Android,
-        iOS,
-        Windows,
-        Mac
+        All = 0,      // هواتف + لوحي + حواسيب وماك
+        Android = 1,
+        iOS = 2,
+        Windows = 3,
+        Mac = 4
     }
 
     public static class DevicePlatformExtensions

@@ -30,6 +30,7 @@ namespace Dralarix.Core.Enums
             [MovementType.ReturnFromOrder]   = "مرتجع من صيانة",
             [MovementType.Waste]             = "توالف",
             [MovementType.StockAdjustment]   = "تعديل جرد",
+            [MovementType.OpeningBalance]    = "رصيد افتتاحي",
         };
 
         private static readonly Dictionary<PaymentType, string> PaymentTypeMap = new()
@@ -58,6 +59,7 @@ namespace Dralarix.Core.Enums
             [AuditAction.Modified] = "تعديل",
             [AuditAction.Deleted]  = "حذف",
             [AuditAction.Event]    = "حدث",
+            [AuditAction.Created]  = "إضافة",
         };
 
         private static readonly Dictionary<PurchaseOrderStatus, string> PurchaseOrderStatusMap = new()

@@ -9,5 +9,7 @@ public enum MovementType
     /// <summary>
     /// Adjustment covers manual corrections outside purchase, order and waste flows.
     /// </summary>
-    StockAdjustment = 4
+    StockAdjustment = 4,
+    /// <summary>The quantity an item starts with when it is first entered.</summary>
+    OpeningBalance = 5
 }

@@ -2,9 +2,9 @@ namespace Dralarix.Core.Enums
 {
     public enum PaymentMethod
     {
-        Cash,    // نقدي
-        Card,    // بطاقة / شبكة
-        Wallet   // محفظة إلكترونية
+        Cash = 0,    // نقدي
+        Card = 1,    // بطاقة / شبكة
+        Wallet = 2   // محفظة إلكترونية
     }
 
     public static class PaymentMethodExtensions

@@ -1,12 +1,11 @@
 namespace Dralarix.Core.Enums;
 
-/// <summary>مقاس الفاتورة المطبوعة الحرارية.</summary>
+/// <summary>مقاس الفاتورة المطبوعة.</summary>
 public enum ReceiptPaperSize
 {
+    A5 = 0,
     /// <summary>
-    /// The paper width in millimetres is in the member name.
+    /// Receipt printout size choice: the 80 mm thermal roll.
     /// </summary>
-    Mm68,
-
-    Mm76
+    Thermal = 1
 }

@@ -8,9 +8,9 @@ namespace Dralarix.Core.Interfaces;
 public interface ISettingsService
 {
     /// <summary>
-    /// Pass refresh as true to reload instead of reusing a cached copy.
+    /// Pass forceRefresh as true to reload instead of reusing a cached copy.
     /// </summary>
-    Task<AppSettings> GetAsync(bool refresh = false, CancellationToken cancellationToken = default);
+    Task<AppSettings> GetAsync(bool forceRefresh = false, CancellationToken cancellationToken = default);
 
     Task SaveAsync(AppSettings settings, CancellationToken cancellationToken = default);
 }

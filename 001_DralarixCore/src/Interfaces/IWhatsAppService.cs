@@ -1,5 +1,5 @@
 using Dralarix.Core.Entities;
-using Dralarix.Core.Enums;
+using Dralarix.Core.Models;
 
 namespace Dralarix.Core.Interfaces
 {
@@ -16,22 +16,27 @@ namespace Dralarix.Core.Interfaces
         public static WhatsAppAccountInfo NotLinked { get; } = new(false, null, null, null, null, "لم يُربط حساب واتساب بعد");
     }
 
-    /// <summary>إرسال رسائل WhatsApp.</summary>
+    /// <summary>
+    /// Builds and sends customer WhatsApp messages from templates.
+    /// </summary>
     public interface IWhatsAppService
     {
-        /// <summary>قائمة قوالب الرسائل المعرفة.</summary>
-        Task<List<MessageTemplate>> GetTemplatesAsync();
+        /// <summary>يطلق عند معالجة كل رسالة (نجاح/فشل).</summary>
+        event EventHandler<WhatsAppSendResult>? MessageProcessed;
 
-        /// <summary>إرسال رسالة مخصصة لأمر صيانة باستخدام قالب بالاسم المحدد.</summary>
-        Task SendNotificationAsync(int orderId, string templateName);
-
-        /// <summary>إرسال رسالة حرة إلى رقم هاتف مباشر مع تحديد نوعها.</summary>
-        Task SendDirectMessageAsync(string phone, string message, MessageType messageType = MessageType.Marketing);
-
-        /// <summary>إرسال رسائل جماعية مع فاصل زمني بين الرسائل وإرجاع نتيجة كل رقم.</summary>
-        Task<List<WhatsAppSendResult>> SendBulkAsync(IEnumerable<string> phones, string message, int delayMinSeconds = 30, int delayMaxSeconds = 60, MessageType messageType = MessageType.Marketing, IProgress<(int Done, int Total)>? progress = null, CancellationToken cancellationToken = default);
-
-        /// <summary>التحقق من ربط حساب واتساب، مع صورته واسمه.</summary>
-        Task<WhatsAppAccountInfo> GetAccountInfoAsync();
+        /// <summary>
+        /// Normalises a raw phone number; BuildSendUri expects its result.
+        /// </summary>
+        string CleanPhoneNumber(string rawPhone);
+        string BuildMessage(WhatsAppTemplate template, DeviceOrder order);
+        /// <summary>
+        /// useWeb picks the WhatsApp web link over the app link.
+        /// </summary>
+        string BuildSendUri(string cleanPhone, string message, bool useWeb);
+        Task<bool> SendAsync(string phone, string message, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// The order supplies the template's values and the customer's phone number.
+        /// </summary>
+        Task<bool> SendTemplateAsync(WhatsAppTemplate template, DeviceOrder order, CancellationToken cancellationToken = default);
     }
 }

@@ -8,4 +8,5 @@ public enum LicenseMode
     None,
     Subscription,
     Trial,
+    Expired,
 }

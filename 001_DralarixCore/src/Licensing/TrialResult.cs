@@ -1,4 +1,3 @@
-using Dralarix.Core.Services.Interfaces;
 
 namespace Dralarix.Core.Licensing
 {

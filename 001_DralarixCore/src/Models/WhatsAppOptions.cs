@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Dralarix.Core.Services.Interfaces;
 
 namespace Dralarix.Core.Models
 {

@@ -7,7 +7,7 @@ public interface IUpdateService
     /// </summary>
     Version LocalVersion { get; }
 
-    Task<UpdateInfo> CheckAsync(CancellationToken cancellationToken = default);
+    Task<UpdateInfo?> CheckAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Returns the downloaded file's location; progress is optional and may be null.

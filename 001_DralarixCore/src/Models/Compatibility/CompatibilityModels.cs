@@ -6,6 +6,15 @@ using Dralarix.Core.Entities;
 namespace Dralarix.Core.Models.Compatibility
 {
     /// <summary>
+    /// جهاز مرجعي بأسماء الموديلات المتوافقة معه.
+    /// </summary>
+    public class CompatibilityDevice
+    {
+        public string? Name { get; set; }
+        public List<string> CompatibleModels { get; set; } = new();
+    }
+
+    /// <summary>
     /// يمثل تطابقاً مكتشفاً للموديل ضمن جهاز متوافق.
     /// </summary>
     public class CompatibilityMatchResult
