@@ -379,11 +379,11 @@ public class DbInitializer
         // Apple models come first, then Samsung, giving 33 + 38 = 71 rows.
         return apple.Select(name => new DeviceModel
         {
-            Platform = DevicePlatform.أبل,
+            Platform = DevicePlatform.iOS,
             ModelName = name
         }).Concat(samsung.Select(name => new DeviceModel
         {
-            Platform = DevicePlatform.سامسونج,
+            Platform = DevicePlatform.Android,
             ModelName = name
         }));
     }

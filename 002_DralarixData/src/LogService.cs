@@ -30,7 +30,7 @@ public class LogService : ILogService
         context.AuditLogs.Add(new AuditLog
         {
             UserName = string.IsNullOrWhiteSpace(_session.UserName) ? "النظام" : _session.UserName,
-            Action = AuditAction.حدث,
+            Action = AuditAction.Event,
             EntityName = subject,
             Changes = AuditTrail.Truncate(details)
         });

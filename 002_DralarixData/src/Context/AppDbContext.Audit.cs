@@ -54,7 +54,7 @@ internal static class AuditTrail
     /// </summary>
     private static readonly HashSet<string> BackgroundProperties = new()
     {
-        nameof(Entity.IsCloudSynced),
+        nameof(DeviceOrder.IsCloudSynced),
         nameof(DeviceOrder.Paid),
         nameof(DeviceOrder.Remaining),
         nameof(DeviceOrder.Barcode),
@@ -84,7 +84,7 @@ internal static class AuditTrail
             string changes;
             if (entry.State == EntityState.Added)
             {
-                action = AuditAction.Create;
+                action = AuditAction.Created;
                 // For an added entity the original value equals the value being inserted, so this
                 // lists the new record's contents.
                 changes = Describe(entry.Properties.Select(p => (p.Metadata.Name, p.OriginalValue)));
@@ -112,10 +112,10 @@ internal static class AuditTrail
 
                 // A soft delete arrives as an edit that sets IsDeleted to true, so it is recorded
                 // as a delete even when other columns change with it.
-                action = modified.Any(p => p.Metadata.Name == nameof(AuditLog.IsDeleted) &&
+                action = modified.Any(p => p.Metadata.Name == nameof(ISoftDeletable.IsDeleted) &&
                                            p.CurrentValue is true)
-                    ? AuditAction.Delete
-                    : AuditAction.Edit;
+                    ? AuditAction.Deleted
+                    : AuditAction.Modified;
                 // Each change reads "Name: old ← new", separated by Arabic semicolons, for example
                 // "Price: 10 ← 12.5".
                 changes = string.Join("؛ ", modified.Select(p =>

@@ -395,12 +395,12 @@ public class DeviceRepository : GenericRepository<DeviceOrder>, IDeviceRepositor
             .SumAsync(p => (decimal?)p.Amount, cancellationToken) ?? 0m;
 
         return new DashboardStats(
-            Total: counts.Sum(c => c.Count),
-            Received: count(Dralarix.Core.Enums.DeviceStatus.Received),
-            InProgress: count(Dralarix.Core.Enums.DeviceStatus.InProgress),
-            NeedsParts: count(Dralarix.Core.Enums.DeviceStatus.NeedsParts),
-            ReadyForDelivery: count(Dralarix.Core.Enums.DeviceStatus.ReadyForDelivery),
-            Handed: count(Dralarix.Core.Enums.DeviceStatus.Handed),
-            PaidToday: paidToday);
+            TotalDevices: counts.Sum(c => c.Count),
+            InspectionCount: count(Dralarix.Core.Enums.DeviceStatus.Inspection),
+            InProgressCount: count(Dralarix.Core.Enums.DeviceStatus.InProgress),
+            RepairedCount: count(Dralarix.Core.Enums.DeviceStatus.Repaired),
+            CancelledCount: count(Dralarix.Core.Enums.DeviceStatus.Cancelled),
+            DeliveredCount: count(Dralarix.Core.Enums.DeviceStatus.Delivered),
+            TodayIncome: paidToday);
     }
 }
