@@ -11,6 +11,9 @@ public enum TechnicianTransactionType
 
     /// <summary>عكس عمولة سابقة — يخفض الرصيد الحالي.</summary>
     CommissionReversal = 2,
+
+    /// <summary>بدل يُستحق للفني — يزيد الرصيد الحالي كالعمولة.</summary>
+    Allowance = 3,
 }
 
 public class TechnicianTransaction
@@ -29,6 +32,6 @@ public class TechnicianTransaction
 
     public AppUser Technician { get; set; } = null!;
 
-    /// <summary>رصيد الفني يزيد بالعمولة، وينقص بالدفع والعكس.</summary>
-    public decimal BalanceEffect => TransactionType == TechnicianTransactionType.Commission ? Amount : -Amount;
+    /// <summary>رصيد الفني يزيد بالعمولة والبدل، وينقص بالدفع والعكس.</summary>
+    public decimal BalanceEffect => TransactionType is TechnicianTransactionType.Commission or TechnicianTransactionType.Allowance ? Amount : -Amount;
 }

@@ -39,8 +39,8 @@ public class FinancialReport
     public decimal NetProfit => Revenue - Cogs - Expenses - Commissions;
 
     // Cash flow — payments received, by method.
-    public decimal CashReceived { get; init; }
-    public decimal NetworkReceived { get; init; }
+    public decimal CashReceived { get; set; }
+    public decimal NetworkReceived { get; set; }
     /// <summary>
     /// Counts payments received, computed apart from Revenue, so the two can differ for the same
     /// period.
@@ -48,10 +48,10 @@ public class FinancialReport
     public decimal TotalReceived => CashReceived + NetworkReceived;
 
     // Inventory value.
-    public decimal StockCostValue { get; init; }
-    public decimal StockSaleValue { get; init; }
+    public decimal StockCostValue { get; set; }
+    public decimal StockSaleValue { get; set; }
 
-    public IReadOnlyList<ProfitPoint> Trend { get; init; } = Array.Empty<ProfitPoint>();
-    public IReadOnlyList<InvoiceAnalysisRow> Invoices { get; init; } = Array.Empty<InvoiceAnalysisRow>();
-    public IReadOnlyList<InventoryItem> LowStock { get; init; } = Array.Empty<InventoryItem>();
+    public IReadOnlyList<ProfitPoint> Trend { get; set; } = Array.Empty<ProfitPoint>();
+    public IReadOnlyList<InvoiceAnalysisRow> Invoices { get; set; } = Array.Empty<InvoiceAnalysisRow>();
+    public IReadOnlyList<InventoryItem> LowStock { get; set; } = Array.Empty<InventoryItem>();
 }

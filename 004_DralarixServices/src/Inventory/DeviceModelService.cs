@@ -40,7 +40,7 @@ public class DeviceModelService : IDeviceModelService
         // Collapses runs of spaces and trims the ends. For example "iPhone  13 " becomes "iPhone
         // 13". Duplicate checks and the length limit apply to this normalised name.
         var name = string.Join(' ', modelName.Split(' ', StringSplitOptions.RemoveEmptyEntries));
-        if (platform == DevicePlatform.None)
+        if (platform == DevicePlatform.All)
             throw new BusinessRuleException("اختر نظام الموديل (Apple أو Android)");
         if (name.Length == 0)
             throw new BusinessRuleException("أدخل اسم الموديل");

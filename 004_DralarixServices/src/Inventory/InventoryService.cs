@@ -130,7 +130,7 @@ public class InventoryService : IInventoryService
                 {
                     Item = entity,
                     MovementType = item.Id == 0
-                        ? MovementType.OpeningBalance : MovementType.Adjustment,
+                        ? MovementType.OpeningBalance : MovementType.StockAdjustment,
                     Quantity = difference,
                     CreatedBy = userName
                 }, cancellationToken);
@@ -160,8 +160,8 @@ public class InventoryService : IInventoryService
             .FindAsync(m => ids.Contains(m.Id), cancellationToken);
         if (models.Count != ids.Count)
             throw new BusinessRuleException("أحد الموديلات المختارة لم يعد موجوداً؛ حدّث الشاشة وأعد الاختيار");
-        // An item with platform None may link to models of any platform.
-        if (entity.Platform != DevicePlatform.None)
+        // An item with platform All may link to models of any platform.
+        if (entity.Platform != DevicePlatform.All)
         {
             var foreign = models.FirstOrDefault(m => m.Platform != entity.Platform);
             if (foreign is not null)
@@ -191,7 +191,7 @@ public class InventoryService : IInventoryService
             new()
             {
                 SupplierId = supplier.Id,
-                TransactionType = SupplierTransactionType.Purchase,
+                TransactionType = SupplierTransactionType.PurchaseInvoice,
                 Amount = value,
                 TransactionDate = DateTime.Now,
                 Notes = $"شراء مباشر: {itemName} × {quantity}"
@@ -204,7 +204,7 @@ public class InventoryService : IInventoryService
             transactions.Add(new SupplierTransaction
             {
                 SupplierId = supplier.Id,
-                TransactionType = SupplierTransactionType.Payment,
+                TransactionType = SupplierTransactionType.CashPayment,
                 Amount = paid,
                 TransactionDate = DateTime.Now,
                 Notes = $"دفعة عند شراء {itemName}"
@@ -226,7 +226,7 @@ public class InventoryService : IInventoryService
         // waste rows must be kept, so such an item can't be deleted.
         bool hasHistory = await unitOfWork.StockMovements.AnyAsync(
                               m => m.ItemId == itemId && m.MovementType != MovementType.OpeningBalance
-                                                      && m.MovementType != MovementType.Adjustment,
+                                                      && m.MovementType != MovementType.StockAdjustment,
                               cancellationToken)
                           || await unitOfWork.WasteRecords.AnyAsync(
                               w => w.ItemId == itemId, cancellationToken);
@@ -278,11 +278,11 @@ public class InventoryService : IInventoryService
                 LoggedBy = userName
             }, cancellationToken);
             // The movement stores a positive quantity, unlike the signed difference used for
-            // adjustments. The WastedGood type is what marks it as a decrease.
+            // adjustments. The Waste type is what marks it as a decrease.
             await unitOfWork.StockMovements.AddAsync(new StockMovement
             {
                 ItemId = item.Id,
-                MovementType = MovementType.WastedGood,
+                MovementType = MovementType.Waste,
                 Quantity = quantity,
                 CreatedBy = userName,
                 Notes = cleanReason

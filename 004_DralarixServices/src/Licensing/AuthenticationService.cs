@@ -247,7 +247,7 @@ public class AuthenticationService : IAuthenticationService
             ? $"الاشتراك النشط — حتى {end:yyyy/MM/dd}"
               + (session.DaysRemaining > 0 ? $" ({session.DaysRemaining} يوم)" : string.Empty)
             : "الاشتراك النشط";
-        return new LicenseStatus(LicenseMode.Online, true, detail, null);
+        return new LicenseStatus(LicenseMode.Subscription, true, detail, null);
     }
 
     /// <summary>

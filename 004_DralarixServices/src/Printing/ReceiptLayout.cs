@@ -338,7 +338,7 @@ internal sealed class ReceiptLayout
         return this;
     }
 
-    public ReceiptLayout Footer(string? footer)
+    public ReceiptLayout Footer(string? footer = null)
     {
         // Footer text is optional, and Note adds nothing when it is blank.
         Note(footer);

@@ -47,7 +47,7 @@ public class PurchasingService : IPurchasingService
         {
             var order = await unitOfWork.PurchaseOrders.GetByIdAsync(request.PurchaseOrderId, cancellationToken)
                 ?? throw new BusinessRuleException("طلب الشراء لم يعد موجوداً");
-            if (order.Status == PurchaseOrderStatus.Received)
+            if (order.Status == PurchaseOrderStatus.Closed)
                 throw new BusinessRuleException("هذا الطلب مستلم ومغلق مسبقاً");
 
             // بنود الطلب متتبعة ليعكس الحفظ حذف الأسطر غير المستلمة.
@@ -55,7 +55,7 @@ public class PurchasingService : IPurchasingService
                 l => l.PurchaseOrderId == order.Id, cancellationToken);
             var lines = orderLines.ToDictionary(l => l.Id);
 
-            // Only lines with a positive quantity reach here; each adds stock, records a Purchase
+            // Only lines with a positive quantity reach here; each adds stock, records a PurchaseIn
             // movement and overwrites the item's purchase price with this line's unit cost, so the
             // last received line for an item sets its price.
             foreach (var line in received)
@@ -67,7 +67,7 @@ public class PurchasingService : IPurchasingService
                 await unitOfWork.StockMovements.AddAsync(new StockMovement
                 {
                     ItemId = item.Id,
-                    MovementType = MovementType.Purchase,
+                    MovementType = MovementType.PurchaseIn,
                     Quantity = line.Quantity,
                     CreatedBy = userName,
                     Notes = $"استلام طلب شراء رقم {order.Id}"
@@ -96,16 +96,16 @@ public class PurchasingService : IPurchasingService
                 // both the purchase and the payment carry the same reference.
                 var reference = string.IsNullOrWhiteSpace(request.InvoiceNumber)
                     ? $"طلب شراء {order.Id}" : request.InvoiceNumber.Trim();
-                await AddSupplierTransactionAsync(unitOfWork, supplier, SupplierTransactionType.Purchase,
+                await AddSupplierTransactionAsync(unitOfWork, supplier, SupplierTransactionType.PurchaseInvoice,
                     request.InvoiceTotal, reference, $"استلام طلب الشراء رقم {order.Id}", cancellationToken);
                 if (request.PaidNow > 0)
                 {
-                    await AddSupplierTransactionAsync(unitOfWork, supplier, SupplierTransactionType.Payment,
+                    await AddSupplierTransactionAsync(unitOfWork, supplier, SupplierTransactionType.CashPayment,
                         request.PaidNow, reference, "دفعة نقدية عند الاستلام", cancellationToken);
                 }
             }
 
-            order.Status = PurchaseOrderStatus.Received;
+            order.Status = PurchaseOrderStatus.Closed;
             var note = $"استُلم في {DateTime.Now:yyyy/MM/dd HH:mm} بواسطة {userName}";
             // Existing notes, the receipt stamp and the request notes are joined with " • ",
             // skipping blank parts, so earlier notes are kept.
@@ -144,15 +144,15 @@ public class PurchasingService : IPurchasingService
         // This query runs outside the transaction below; parts with Quantity equal to MinQuantity
         // count as low too.
         var lowItems = await unitOfWork.Inventory.FindAsync(
-            i => i.ItemType == ItemType.Part && i.Quantity <= i.MinQuantity, cancellationToken);
+            i => i.ItemType == ItemType.SparePart && i.Quantity <= i.MinQuantity, cancellationToken);
         if (lowItems.Count == 0) return Array.Empty<LowStockAlert>();
 
         return await unitOfWork.ExecuteInTransactionAsync(async () =>
         {
             var openOrders = await unitOfWork.PurchaseOrders.FindTrackedAsync(
-                p => p.Status != PurchaseOrderStatus.Received, cancellationToken);
+                p => p.Status != PurchaseOrderStatus.Closed, cancellationToken);
             var openIds = openOrders.Select(p => p.Id).ToList();
-            // Any item already on an open order, whether Draft or another non-Received status, is
+            // Any item already on an open order, whether Draft or another non-Closed status, is
             // skipped so it is not ordered twice.
             var onOrder = (await unitOfWork.PurchaseOrderLines.FindAsync(
                 l => openIds.Contains(l.PurchaseOrderId), cancellationToken))
@@ -232,7 +232,7 @@ public class PurchasingService : IPurchasingService
         await using var unitOfWork = _unitOfWorkFactory();
         var order = await unitOfWork.PurchaseOrders.GetByIdAsync(purchaseOrderId, cancellationToken)
             ?? throw new BusinessRuleException("طلب الشراء لم يعد موجوداً");
-        // No check of the current status is made here, so any status, including Received, can be
+        // No check of the current status is made here, so any status, including Closed, can be
         // set on any order.
         order.Status = status;
         await unitOfWork.CommitAsync(cancellationToken);

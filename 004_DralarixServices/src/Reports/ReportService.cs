@@ -46,7 +46,7 @@ public class ReportService : IReportService
 
         var expenses = await uow.Repository<ShopExpense>().FindAsync(
             e => e.ExpenseDate >= start && e.ExpenseDate < endExclusive
-                 && e.Kind == ExpenseKind.Operating, cancellationToken);
+                 && e.Kind == ExpenseKind.General, cancellationToken);
 
         var commissions = await uow.Repository<TechnicianTransaction>().FindAsync(
             t => (t.TransactionType == TechnicianTransactionType.Commission

@@ -129,7 +129,7 @@ public class ShiftService : IShiftService
         var payments = await unitOfWork.Payments.FindAsync(
             p => p.PaymentDate > openedAt && p.PaymentDate <= now, cancellationToken);
         var supplierPayments = await unitOfWork.SupplierTransactions.FindAsync(
-            t => t.TransactionType == SupplierTransactionType.Payment
+            t => t.TransactionType == SupplierTransactionType.CashPayment
                  && t.TransactionDate > openedAt && t.TransactionDate <= now, cancellationToken);
         // Expenses have no lower date bound: any expense not yet linked to a closing belongs to
         // the open shift, however old it is.

@@ -1,4 +1,4 @@
-using Dralarix.Core.Entities; using Dralarix.Core.Interfaces; using Dralarix.Core.Models;
+using Dralarix.Core.Entities; using Dralarix.Core.Enums; using Dralarix.Core.Interfaces; using Dralarix.Core.Models;
 namespace Dralarix.Services.Reports;
 public class TechnicianAccountService : ITechnicianAccountService
 {
@@ -40,10 +40,10 @@ public class TechnicianAccountService : ITechnicianAccountService
             running += transaction.BalanceEffect;
             // The running balance adds the signed BalanceEffect. The debit and credit columns show
             // the unsigned Amount, with accruals as debit and reversals and payments as credit.
-            var accrual = transaction.TransactionType == TechnicianTransactionType.Accrual;
+            var accrual = transaction.TransactionType == TechnicianTransactionType.Commission;
             ledger.Add(new TechnicianLedgerRow(
                 transaction.TransactionDate,
-                transaction.TransactionType switch { TechnicianTransactionType.Accrual => "استحقاق عمولة", TechnicianTransactionType.Reversal => "عكس عمولة", _ => "تسديد للفني" },
+                transaction.TransactionType switch { TechnicianTransactionType.Commission => "استحقاق عمولة", TechnicianTransactionType.CommissionReversal => "عكس عمولة", _ => "تسديد للفني" },
                 transaction.DeviceId,
                 accrual ? transaction.Amount : 0,
                 accrual ? 0 : transaction.Amount,

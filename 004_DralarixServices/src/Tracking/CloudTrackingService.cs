@@ -166,7 +166,7 @@ public class CloudTrackingService : ICloudTrackingService
             return SyncOutcome.Rejected;
         }
         order.TrackingId = created.trackingId;
-        return order.Status == DeviceStatus.Received ? SyncOutcome.Synced : await SendStatusAsync(order, cancellationToken);
+        return order.Status == DeviceStatus.Inspection ? SyncOutcome.Synced : await SendStatusAsync(order, cancellationToken);
     }
 
     private async Task<SyncOutcome> SendStatusAsync(DeviceOrder order, CancellationToken cancellationToken)
