@@ -15,9 +15,17 @@ public class UserSession : IUserSession
 
     public string UserName => CurrentUser?.UserName ?? string.Empty;
 
-    public void SignIn(AppUser user) => CurrentUser = user;
+    public void SignIn(AppUser user)
+    {
+        CurrentUser = user;
+        CurrentUserChanged?.Invoke(this, EventArgs.Empty);
+    }
 
-    public void SignOut() => CurrentUser = null;
+    public void SignOut()
+    {
+        CurrentUser = null;
+        CurrentUserChanged?.Invoke(this, EventArgs.Empty);
+    }
 
     public event EventHandler? CurrentUserChanged;
 
