@@ -124,11 +124,8 @@ public class AppDbContext : DbContext
             e.HasQueryFilter(p => !p.IsDeleted);
         });
 
-        modelBuilder.Entity<DeviceImage>(e =>
-        {
-            e.ToTable("DeviceImages");
-            e.HasOne<DeviceOrder>().WithMany().HasForeignKey(i => i.DeviceId).OnDelete(DeleteBehavior.NoAction);
-        });
+        modelBuilder.Entity<DeviceImage>().ToTable("DeviceImages")
+            .HasOne<DeviceOrder>().WithMany().HasForeignKey(i => i.DeviceId).OnDelete(DeleteBehavior.NoAction);
 
         modelBuilder.Entity<InventoryItem>(e =>
         {
@@ -147,11 +144,8 @@ public class AppDbContext : DbContext
             e.Property(u => u.CommissionValue).HasColumnName("CommissionPercentage");
         });
 
-        modelBuilder.Entity<AppSettings>(e =>
-        {
-            e.ToTable("Settings");
-            e.Property(s => s.ReceiptPaperSize).HasColumnName("ReceiptPaper");
-        });
+        modelBuilder.Entity<AppSettings>().ToTable("Settings")
+            .Property(s => s.ReceiptPaperSize).HasColumnName("ReceiptPaper");
 
         modelBuilder.Entity<DeviceType>(e =>
         {
@@ -160,11 +154,7 @@ public class AppDbContext : DbContext
             e.Property(t => t.Name).HasColumnName("Name_Type");
         });
 
-        modelBuilder.Entity<Supplier>(e =>
-        {
-            e.ToTable("Suppliers");
-            e.Property(s => s.Id).HasColumnName("SupplierID");
-        });
+        modelBuilder.Entity<Supplier>().ToTable("Suppliers").Property(s => s.Id).HasColumnName("SupplierID");
 
         modelBuilder.Entity<DeviceModel>(e =>
         {
@@ -173,42 +163,15 @@ public class AppDbContext : DbContext
             e.HasIndex(m => m.ModelName).IsUnique();
         });
 
-        modelBuilder.Entity<ItemCompatibleModel>(e =>
-        {
-            e.ToTable("ItemCompatibleModels");
-            e.HasKey(l => new { l.ItemId, l.DeviceModelId });
-        });
-
-        modelBuilder.Entity<DeviceOrderLine>(e =>
-        {
-            e.ToTable("DeviceOrderLines");
-            e.HasOne(l => l.Item).WithMany().HasForeignKey(l => l.ItemId).OnDelete(DeleteBehavior.SetNull);
-        });
-
-        modelBuilder.Entity<ServiceInvoice>(e =>
-        {
-            e.ToTable("ServiceInvoices");
-            e.HasOne(i => i.Customer).WithMany().HasForeignKey(i => i.CustomerId).OnDelete(DeleteBehavior.SetNull);
-        });
-
-        modelBuilder.Entity<PurchaseOrder>(e =>
-        {
-            e.ToTable("PurchaseOrders");
-            e.HasOne(o => o.Supplier).WithMany().HasForeignKey(o => o.SupplierId).OnDelete(DeleteBehavior.SetNull);
-        });
-
-        modelBuilder.Entity<ShiftClosing>(e =>
-        {
-            e.ToTable("ShiftClosings");
-            e.Property(s => s.ClosedBy).IsRequired(false);
-        });
-
-        modelBuilder.Entity<ShopExpense>(e =>
-        {
-            e.ToTable("ShopExpenses");
-            e.HasOne<ShiftClosing>().WithMany().HasForeignKey(x => x.ShiftClosingId);
-        });
-
+        modelBuilder.Entity<ItemCompatibleModel>().ToTable("ItemCompatibleModels").HasKey(l => new { l.ItemId, l.DeviceModelId });
+        modelBuilder.Entity<DeviceOrderLine>().ToTable("DeviceOrderLines")
+            .HasOne(l => l.Item).WithMany().HasForeignKey(l => l.ItemId).OnDelete(DeleteBehavior.SetNull);
+        modelBuilder.Entity<ServiceInvoice>().ToTable("ServiceInvoices")
+            .HasOne(i => i.Customer).WithMany().HasForeignKey(i => i.CustomerId).OnDelete(DeleteBehavior.SetNull);
+        modelBuilder.Entity<PurchaseOrder>().ToTable("PurchaseOrders")
+            .HasOne(o => o.Supplier).WithMany().HasForeignKey(o => o.SupplierId).OnDelete(DeleteBehavior.SetNull);
+        modelBuilder.Entity<ShiftClosing>().ToTable("ShiftClosings").Property(s => s.ClosedBy).IsRequired(false);
+        modelBuilder.Entity<ShopExpense>().ToTable("ShopExpenses").HasOne<ShiftClosing>().WithMany().HasForeignKey(x => x.ShiftClosingId);
         modelBuilder.Entity<PurchaseOrderLine>().ToTable("PurchaseOrderLines");
         modelBuilder.Entity<TechnicianTransaction>().ToTable("TechnicianTransactions");
         modelBuilder.Entity<ServiceItem>().ToTable("Services");
