@@ -23,7 +23,9 @@ public static class SqlServerDbContextOptionsExtensions
             optionsBuilder.UseSqlite(sqliteOptionsAction);
         else
             optionsBuilder.UseSqlite(StandInServer.SqliteConnectionString(connectionString), sqliteOptionsAction);
-        return optionsBuilder.AddInterceptors(RawSqlServerBatches.Instance);
+        return optionsBuilder
+            .ReplaceService<IModelCustomizer, RowVersions.ModelCustomizer>()
+            .AddInterceptors(RawSqlServerBatches.Instance, RowVersions.Instance);
     }
 
     public static DbContextOptionsBuilder<TContext> UseSqlServer<TContext>(
