@@ -11,6 +11,8 @@ using Dralarix.Services.Reports;
 using Dralarix.Services.Security;
 using Dralarix.Services.Suppliers;
 using Dralarix.Services.Tracking;
+using Dralarix.Services.WhatsApp;
+using Dralarix.Services.Background;
 
 namespace Dralarix.Services;
 
@@ -46,6 +48,16 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IDeviceFingerprintService, DeviceFingerprintService>();
         services.AddSingleton<IAuthenticationService, AuthenticationService>();
         services.AddSingleton<ITrialSecurityService, TrialSecurityService>();
+
+        // WhatsApp (issue 7): the options as last saved, one browser session behind both interfaces,
+        // and the pickup reminders.
+        services.AddSingleton<WhatsAppOptionsStore>();
+        services.AddSingleton<IWhatsAppOptionsStore>(provider => provider.GetRequiredService<WhatsAppOptionsStore>());
+        services.AddSingleton(provider => provider.GetRequiredService<WhatsAppOptionsStore>().Load());
+        services.AddSingleton<WhatsAppWebService>();
+        services.AddSingleton<IWhatsAppService>(provider => provider.GetRequiredService<WhatsAppWebService>());
+        services.AddSingleton<IWhatsAppSessionManager>(provider => provider.GetRequiredService<WhatsAppWebService>());
+        services.AddSingleton<PickupReminderWorker>();
 
         return services;
     }
