@@ -2,6 +2,8 @@ using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Dralarix.Core.Interfaces;
 using Dralarix.Core.Licensing;
+using Dralarix.Core.Updates;
+using Dralarix.Services.Background;
 using Dralarix.Services.Customers;
 using Dralarix.Services.Inventory;
 using Dralarix.Services.Licensing;
@@ -11,6 +13,7 @@ using Dralarix.Services.Reports;
 using Dralarix.Services.Security;
 using Dralarix.Services.Suppliers;
 using Dralarix.Services.Tracking;
+using Dralarix.Services.Updates;
 
 namespace Dralarix.Services;
 
@@ -46,6 +49,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IDeviceFingerprintService, DeviceFingerprintService>();
         services.AddSingleton<IAuthenticationService, AuthenticationService>();
         services.AddSingleton<ITrialSecurityService, TrialSecurityService>();
+
+        // Cloud tracking and updates (issue 8): the worker App starts pushes orders to the tracking
+        // website; the update service reads the update server's manifest.
+        services.AddSingleton<CloudSyncWorker>();
+        services.AddSingleton<IUpdateService>(_ => new UpdateService(new HttpClient()));
 
         return services;
     }
