@@ -47,6 +47,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IAuthenticationService, AuthenticationService>();
         services.AddSingleton<ITrialSecurityService, TrialSecurityService>();
 
+        // Orders (issue 5): the order service, and the stock monitor, one worker that is also the IStockMonitor.
+        services.AddSingleton<IOrderService, Orders.OrderService>();
+        services.AddSingleton<Background.StockMonitorWorker>();
+        services.AddSingleton<IStockMonitor>(provider => provider.GetRequiredService<Background.StockMonitorWorker>());
+
         return services;
     }
 }

@@ -2,6 +2,7 @@ using Dralarix.Core.Entities;
 using Dralarix.Core.Interfaces;
 using Dralarix.Core.Models;
 using Dralarix.Data;
+using Dralarix.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dralarix.Tests;
@@ -24,7 +25,8 @@ public static class TestHost
     {
         var services = new ServiceCollection();
         services.AddDralarixData(connectionString ?? NewDatabase());
-        // AddDralarixServices registers the program's session; until Services join the build, this one stands in.
+        services.AddDralarixServices();
+        // AddDralarixServices registers the program's session; this one, registered after it, takes its place.
         services.AddSingleton<IUserSession>(new TestSession(userName is null ? null : new AppUser { UserName = userName, IsAdmin = true }));
         return services.BuildServiceProvider();
     }

@@ -123,14 +123,15 @@ public partial class KanbanBoardViewModel : ObservableObject
             }
             else
             {
-                // Other statuses save directly, carrying over the order's current notes, total and
-                // warranty unchanged.
+                // Other statuses save directly, carrying over the order's current notes, total,
+                // technician and warranty unchanged.
                 await _orders.UpdateStatusAsync(new StatusUpdateRequest
                 {
                     DeviceId = order.Id,
                     NewStatus = column.Status,
                     TechnicalNotes = order.TechnicalNotes,
                     FinalTotal = order.Total,
+                    TechnicianId = order.TechnicianId,
                     WarrantyDays = order.WarrantyDays
                 }, _session.UserName);
                 _snackbar.Show($"أمر رقم {order.Id}: {column.Title}");
