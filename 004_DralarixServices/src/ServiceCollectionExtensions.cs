@@ -55,6 +55,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<CloudSyncWorker>();
         services.AddSingleton<IUpdateService>(_ => new UpdateService(new HttpClient()));
 
+        // Orders (issue 5): the order service, and the stock monitor, one worker that is also the IStockMonitor.
+        services.AddSingleton<IOrderService, Orders.OrderService>();
+        services.AddSingleton<Background.StockMonitorWorker>();
+        services.AddSingleton<IStockMonitor>(provider => provider.GetRequiredService<Background.StockMonitorWorker>());
+
         return services;
     }
 }
