@@ -13,7 +13,7 @@ public static class AppConfig
     /// variable wins, then a connection.txt next to the exe (which is also where the
     /// connection settings screen saves it). Returns null if none is set.
     /// </summary>
-    public static string GetConnectionString()
+    public static string? GetConnectionString()
     {
         var fromEnv = Environment.GetEnvironmentVariable(ConnectionEnvironmentVariable);
         // A blank or whitespace-only variable counts as unset and does not hide the file.

@@ -10,10 +10,10 @@ public interface IDialogService
     bool Confirm(string message, string title);
 
     /// <summary>مربع حفظ ملف؛ يعيد المسار أو null عند الإلغاء.</summary>
-    string PickSaveFile(string title, string filter, string defaultFileName);
+    string? PickSaveFile(string title, string filter, string defaultFileName);
 
     /// <summary>مربع فتح ملف واحد؛ يعيد المسار أو null عند الإلغاء.</summary>
-    string PickOpenFile(string title, string filter);
+    string? PickOpenFile(string title, string filter);
 
     /// <summary>مربع فتح عدة ملفات؛ قائمة فارغة عند الإلغاء.</summary>
     IReadOnlyList<string> PickOpenFiles(string title, string filter);

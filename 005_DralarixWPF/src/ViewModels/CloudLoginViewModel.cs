@@ -107,10 +107,10 @@ namespace Dralarix.WPF.ViewModels
             var trial = _trial.Evaluate();
             // Only an available or running trial can be started; any other status disables the
             // trial button but still shows the service message.
-            CanTrial = trial.Status is TrialStatus.Available or TrialStatus.Active;
+            CanTrial = trial.Status is TrialStatus.NotStarted or TrialStatus.Active;
             TrialInfo = trial.Status switch
             {
-                TrialStatus.Available => $"جرّب البرنامج مجاناً لمدة {7} أيام على هذا الجهاز",
+                TrialStatus.NotStarted => $"جرّب البرنامج مجاناً لمدة {7} أيام على هذا الجهاز",
                 TrialStatus.Active => trial.Message,
                 _ => trial.Message
             };
@@ -141,14 +141,14 @@ namespace Dralarix.WPF.ViewModels
                     return;
                 }
 
-                var message = result.Session.SubscriptionEnd is { } end
+                var message = result.Session?.SubscriptionEnd is { } end
                     ? $"الاشتراك النشط — حتى {end:yyyy/MM/dd}"
                     : "الاشتراك النشط";
                 // An offline sign-in still counts as licensed, but the status is marked as offline
                 // grace and the subtitle says so.
                 Result = result.IsOffline
-                    ? new LicenseStatus(LicenseMode.Cloud, true, message + " • تعمل في وضع عدم الاتصال (Offline Mode)", null, IsOfflineGrace: true)
-                    : new LicenseStatus(LicenseMode.Cloud, true, message, null);
+                    ? new LicenseStatus(LicenseMode.Subscription, true, message + " • تعمل في وضع عدم الاتصال (Offline Mode)", null, IsOffline: true)
+                    : new LicenseStatus(LicenseMode.Subscription, true, message, null);
                 IsSuccess = true;
                 // The short pause lets the success state show before the window closes; IsBusy
                 // stays true during it, so the commands cannot run again.
@@ -172,17 +172,14 @@ namespace Dralarix.WPF.ViewModels
             ErrorMessage = null;
             try
             {
-                // No online time is supplied, so the clock check relies on whatever the service
-                // can detect locally.
-                var result = await _trial.StartWithClockCheckAsync(detectedOnlineTime: null);
+                // The clock check relies on whatever the service can detect locally.
+                var result = _trial.StartOrContinue();
                 switch (result.Status)
                 {
-                    // Both statuses accept the result: a fresh start returns Available, and
-                    // restarting on a machine with a running trial returns Active, so the existing
-                    // expiry is kept.
-                    case TrialStatus.Available:
+                    // A fresh start and a running trial both return Active; the existing expiry is
+                    // kept.
                     case TrialStatus.Active:
-                        Result = new LicenseStatus(LicenseMode.Trial, true, "وضع تجريبي", result.ExpiresAt, IsTrial: true);
+                        Result = new LicenseStatus(LicenseMode.Trial, true, "وضع تجريبي", result.Message);
                         IsSuccess = true;
                         await Task.Delay(500);
                         CloseRequested?.Invoke(this, true);
@@ -192,7 +189,7 @@ namespace Dralarix.WPF.ViewModels
                         break;
                     // The clock-check message comes from the service because it explains what was
                     // detected; an expired trial gets a fixed message instead.
-                    case TrialStatus.ClockManipulationDetected:
+                    case TrialStatus.Blocked:
                         ErrorMessage = result.Message;
                         break;
                 }

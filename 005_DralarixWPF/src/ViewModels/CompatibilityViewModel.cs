@@ -29,7 +29,7 @@ namespace Dralarix.WPF.ViewModels
             _snackbar = snackbar;
         }
 
-        public void OnNavigatedTo(object parameter)
+        public void OnNavigatedTo(object? parameter)
         {
             // Categories are loaded only on the first visit. Later navigations reuse them, so a
             // failed first load is retried on the next visit because the collection is still

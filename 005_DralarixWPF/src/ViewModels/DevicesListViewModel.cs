@@ -267,8 +267,8 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
             _snackbar.Show("لا تملك صلاحية استلام جهاز جديد");
             return;
         }
-        // Only a delivered order (Done) can come back under warranty.
-        if (order.Status != DeviceStatus.Done)
+        // Only a delivered order can come back under warranty.
+        if (order.Status != DeviceStatus.Delivered)
         {
             _snackbar.Show("الإرجاع للضمان يكون لجهاز سبق تسليمه للعميل");
             return;
@@ -295,9 +295,9 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
     private bool HasSelection() => SelectedDevice is not null;
     private bool CanChangeStatus() => HasSelection() && _session.Can(u => u.CanChangeStatus);
     /// <summary>
-    /// Delivery sets the status to Done, so it is disabled for orders already Done.
+    /// Delivery sets the status to Delivered, so it is disabled for orders already Delivered.
     /// </summary>
-    private bool CanDeliver() => HasSelection() && SelectedDevice!.Status != DeviceStatus.Done
+    private bool CanDeliver() => HasSelection() && SelectedDevice!.Status != DeviceStatus.Delivered
                               && _session.Can(u => u.CanDeliverOrder);
     private bool CanDelete() => HasSelection() && _session.Can(u => u.CanDeleteOrder);
     private bool CanWhatsApp() => HasSelection() && _session.Can(u => u.CanSendWhatsApp);
@@ -306,7 +306,7 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
     private Task ChangeStatusAsync() => OpenStatusDialogAsync(presetStatus: null);
 
     [RelayCommand(CanExecute = nameof(CanDeliver))]
-    private Task DeliverAsync() => OpenStatusDialogAsync(DeviceStatus.Done);
+    private Task DeliverAsync() => OpenStatusDialogAsync(DeviceStatus.Delivered);
 
     /// <summary>@see docs/business-logic.md#device-order — حذف أمر الصيانة</summary>
     [RelayCommand(CanExecute = nameof(CanDelete))]
@@ -370,13 +370,13 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
     private void SendWhatsApp()
     {
         var order = SelectedDevice!;
-        // Done and Cancelled share the finished template. Any status not listed falls back to the
+        // Delivered and Cancelled share the finished template. Any status not listed falls back to the
         // received template.
         var template = order.Status switch
         {
-            DeviceStatus.Done or DeviceStatus.Cancelled => WhatsAppTemplate.OrderFinished,
-            DeviceStatus.RepairCompleted => WhatsAppTemplate.RepairCompleted,
-            _ => WhatsAppTemplate.OrderReceived,
+            DeviceStatus.Delivered or DeviceStatus.Cancelled => WhatsAppTemplate.OrderFinished,
+            DeviceStatus.Repaired => WhatsAppTemplate.RepairCompleted,
+            _ => WhatsAppTemplate.DeviceReceived,
         };
 
         // The send is not awaited, so its errors never reach this method. The snackbar only says a

@@ -136,7 +136,7 @@ public partial class InventoryViewModel : ObservableObject, IHotkeySave, ISearch
     public string EditorTitle => IsEditing ? "تعديل بيانات الصنف" : "صنف جديد";
 
     // الصنف العام يُتتبع كمخزون؛ الخدمة ليست تكلفة/كمية
-    public bool IsStockTracked => SelectedItemType == ItemType.Item;
+    public bool IsStockTracked => SelectedItemType == ItemType.SparePart;
     public decimal PurchaseValue => Quantity * PurchasePrice;
     /// <summary>
     /// The debt is clamped at zero, so overpaying never shows a negative debt. For example, with a
@@ -201,8 +201,8 @@ public partial class InventoryViewModel : ObservableObject, IHotkeySave, ISearch
         EditId = 0;
         ItemName = string.Empty;
         ItemCode = string.Empty;
-        SelectedItemType = ItemType.Item;
-        SelectedPlatform = DevicePlatform.None;
+        SelectedItemType = ItemType.SparePart;
+        SelectedPlatform = DevicePlatform.All;
         PurchasePrice = 0;
         SellingPrice = 0;
         Quantity = 0;
@@ -235,8 +235,8 @@ public partial class InventoryViewModel : ObservableObject, IHotkeySave, ISearch
     private async Task ManageModelsAsync()
     {
         IsModelPickerOpen = false;
-        // DevicePlatform.None is sent as null, meaning no platform filter in the models manager.
-        DevicePlatform? platform = SelectedPlatform == DevicePlatform.None ? null : SelectedPlatform;
+        // DevicePlatform.All is sent as null, meaning no platform filter in the models manager.
+        DevicePlatform? platform = SelectedPlatform == DevicePlatform.All ? null : SelectedPlatform;
         // When the dialog returns false, the models are not reloaded.
         if (!_dialogs.ShowDeviceModelsManager(platform)) return;
 
@@ -446,7 +446,7 @@ public partial class InventoryViewModel : ObservableObject, IHotkeySave, ISearch
         var search = ModelSearchText.Trim();
         ModelChoices.Clear();
         foreach (var choice in _allModelChoices.Where(c =>
-                     (SelectedPlatform == DevicePlatform.None || c.Platform == SelectedPlatform) &&
+                     (SelectedPlatform == DevicePlatform.All || c.Platform == SelectedPlatform) &&
                      (search.Length == 0 || c.Name.Contains(search, StringComparison.OrdinalIgnoreCase))))
             ModelChoices.Add(choice);
     }
@@ -557,7 +557,7 @@ public partial class InventoryViewModel : ObservableObject, IHotkeySave, ISearch
     partial void OnSelectedPlatformChanged(DevicePlatform value)
     {
         // المنصة المحددة تُسقِط الموديلات غير المناسبة
-        if (value != DevicePlatform.None)
+        if (value != DevicePlatform.All)
         {
             // ToList takes a snapshot first, because deselecting a choice changes SelectedModels
             // through OnModelChoiceChanged. Choosing the platform None keeps the existing

@@ -114,8 +114,7 @@ public partial class KanbanBoardViewModel : ObservableObject
                 if (!_dialogs.ShowUpdateStatus(order, DeviceStatus.Delivered))
                     return;
             }
-            else if (column.Status is DeviceStatus.Repaired or DeviceStatus.NotRepaired
-                                     or DeviceStatus.Cancelled)
+            else if (column.Status is DeviceStatus.Repaired or DeviceStatus.Cancelled)
             {
                 // These statuses also go through the dialog.
                 if (!_dialogs.ShowUpdateStatus(order, column.Status))

@@ -217,7 +217,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
         PlatformOptions =
         [
             new PlatformOption("الكل", null),
-            new PlatformOption("Apple", DevicePlatform.Apple),
+            new PlatformOption("Apple", DevicePlatform.iOS),
             new PlatformOption("Android", DevicePlatform.Android),
             new PlatformOption("أخرى (ويندوز / ماك)", DevicePlatform.Windows)
         ];
@@ -279,18 +279,18 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
 
     private static readonly QuickProblem[] AllProblems =
     [
-        new QuickProblem("شاشة مكسورة", DevicePlatform.General),
-        new QuickProblem("بطارية", DevicePlatform.General),
-        new QuickProblem("لا يشحن", DevicePlatform.General),
-        new QuickProblem("سوفت وير", DevicePlatform.General),
-        new QuickProblem("ساقط بالماء", DevicePlatform.General),
-        new QuickProblem("ريستارت", DevicePlatform.General),
-        new QuickProblem("لا يعمل", DevicePlatform.General),
+        new QuickProblem("شاشة مكسورة", DevicePlatform.All),
+        new QuickProblem("بطارية", DevicePlatform.All),
+        new QuickProblem("لا يشحن", DevicePlatform.All),
+        new QuickProblem("سوفت وير", DevicePlatform.All),
+        new QuickProblem("ساقط بالماء", DevicePlatform.All),
+        new QuickProblem("ريستارت", DevicePlatform.All),
+        new QuickProblem("لا يعمل", DevicePlatform.All),
         new QuickProblem("قفل FRP / حساب جوجل", DevicePlatform.Android),
         new QuickProblem("تفليش روم", DevicePlatform.Android),
-        new QuickProblem("قفل iCloud", DevicePlatform.Apple),
-        new QuickProblem("Face ID لا يعمل", DevicePlatform.Apple),
-        new QuickProblem("تحديث / استعادة iOS", DevicePlatform.Apple),
+        new QuickProblem("قفل iCloud", DevicePlatform.iOS),
+        new QuickProblem("Face ID لا يعمل", DevicePlatform.iOS),
+        new QuickProblem("تحديث / استعادة iOS", DevicePlatform.iOS),
         new QuickProblem("تثبيت ويندوز", DevicePlatform.Windows),
         new QuickProblem("بطء وتعليق", DevicePlatform.Windows),
         new QuickProblem("تحديث macOS", DevicePlatform.Mac)
@@ -529,7 +529,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
         }
 
         // Manual parts have no inventory id and Available 0. They are added without a stock check.
-        var item = new CatalogItem(null, name, IsService: false, ManualPrice, ManualCost, 0, IsManual: true);
+        var item = new CatalogItem(null, name, IsService: false, ManualPrice, ManualCost, 0, IsExternal: true);
         AddFormLine(new OrderLine(item, Math.Max(1, ManualQuantity), ManualWarranty));
         ManualName = string.Empty;
         ManualCost = 0;
@@ -753,9 +753,9 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
             [
                 .. items.Select(i => new CatalogItem(
                     i.Id, i.ItemName, i.IsService, i.SellingPrice, i.PurchasePrice, i.Quantity,
-                    IsManual: false, i.Platform, compatibility.GetValueOrDefault(i.Id), i.WarrantyPeriod)),
+                    IsExternal: false, i.Platform, compatibility.GetValueOrDefault(i.Id), i.WarrantyPeriod)),
                 .. services.Select(s => new CatalogItem(null, s.ServiceName, IsService: true, s.Price, s.Cost, 0,
-                    IsManual: false, s.Platform))
+                    IsExternal: false, s.Platform))
             ];
             _allCatalog = [.. _allCatalog.OrderBy(c => c.Name)];
 
@@ -1085,7 +1085,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
             if (settings.AutoSendWhatsAppOnSave && CanSendWhatsApp)
             {
                 foreach (var order in devices)
-                    await _whatsApp.SendTemplateAsync(WhatsAppTemplate.Received, order);
+                    await _whatsApp.SendTemplateAsync(WhatsAppTemplate.DeviceReceived, order);
             }
         }
         catch (Exception ex)

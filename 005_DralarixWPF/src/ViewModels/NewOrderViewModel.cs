@@ -13,7 +13,7 @@ public record CatalogItem(
     decimal Cost,
     int Available,
     bool IsExternal = false,
-    Core.Enums.DevicePlatform Platform = Core.Enums.DevicePlatform.Any,
+    Core.Enums.DevicePlatform Platform = Core.Enums.DevicePlatform.All,
     IReadOnlyList<int>? CompatibleModelIds = null,
     string? WarrantyPeriod = null)
 {
@@ -75,7 +75,7 @@ public partial class OrderLine : ObservableObject
 public record PlatformOption(string Title, DevicePlatform? Platform);
 
 /// <summary>بند مشاكل سريع، مرتبط بالمنصّة أحياناً.</summary>
-public record QuickProblem(string Text, DevicePlatform Platform = DevicePlatform.Any);
+public record QuickProblem(string Text, DevicePlatform Platform = DevicePlatform.All);
 
 /// <summary>الجهاز أثناء تجميعه في طاولة العمل — قبل حفظه.</summary>
 public partial class CartDevice : ObservableObject

@@ -12,7 +12,7 @@ public record PlatformChoice(DevicePlatform Platform, string Title)
     /// <summary>The device-system picklist.</summary>
     public static IReadOnlyList<PlatformChoice> DeviceSystems { get; } = new PlatformChoice[]
     {
-        new(DevicePlatform.Apple, "Apple"),
+        new(DevicePlatform.iOS, "Apple"),
         new(DevicePlatform.Android, "Android"),
         new(DevicePlatform.Windows, "ويندوز"),
         new(DevicePlatform.Mac, "ماك")

@@ -152,7 +152,7 @@ namespace Dralarix.WPF.ViewModels
             // message again.
             if (order.Status == PurchaseOrderStatus.Draft)
             {
-                await _purchasing.SetStatusAsync(order.Id, PurchaseOrderStatus.Sent);
+                await _purchasing.SetStatusAsync(order.Id, PurchaseOrderStatus.Ordered);
             }
             _snackbar.Show(result);
         });

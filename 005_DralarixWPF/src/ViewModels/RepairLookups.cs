@@ -16,6 +16,9 @@ public static class WarrantyPresets
     };
 }
 
+/// <summary>خيار فني في قوائم الاختيار؛ Id فارغ يعني «غير محدد».</summary>
+public record TechnicianOption(int? Id, string Name);
+
 /// <summary>خيار موديل مع علم لتحديده في تسجيل جهاز.</summary>
 public partial class ModelChoice : ObservableObject
 {

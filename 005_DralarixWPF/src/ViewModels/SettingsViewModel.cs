@@ -184,7 +184,7 @@ public partial class SettingsViewModel : ObservableObject, IHotkeySave
     }
 
     [RelayCommand]
-    private Task CheckForUpdatesAsync() => App.CheckForUpdatesAsync(showBusy: true);
+    private Task CheckForUpdatesAsync() => App.CheckForUpdatesAsync(manual: true);
 
     /// <summary>تسجيل الخروج من الحساب السحابي ثم إعادة تشغيل البرنامج للعودة إلى شاشة تسجيل الدخول.</summary>
     [RelayCommand]
@@ -261,7 +261,7 @@ public partial class SettingsViewModel : ObservableObject, IHotkeySave
 
             if (enable)
             {
-                await server.StartAsync(Infrastructure.AppConfig.GetConnectionString(), App.Services);
+                await server.StartAsync(AppConfig.GetConnectionString(), App.Services);
                 // تثبيت قاعدة الجدار عند تشغيل خادم الويب إن لم تكن مثبتة
                 if (server.IsRunning && !await Dralarix.Web.NetworkAccess.IsFirewallRuleInstalledAsync())
                     await Dralarix.Web.NetworkAccess.InstallFirewallRuleAsync();
@@ -478,7 +478,7 @@ public partial class SettingsViewModel : ObservableObject, IHotkeySave
         TrackingSecretKey = settings.TrackingSecretKey ?? string.Empty;
 
         Printers.Clear();
-        foreach (var name in await _printers.GetInstalledPrintersAsync())
+        foreach (var name in _printers.GetInstalledPrinters())
             Printers.Add(name);
 
         await LoadDeviceTypesAsync();

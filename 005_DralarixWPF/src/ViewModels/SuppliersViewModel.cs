@@ -143,8 +143,8 @@ namespace Dralarix.WPF.ViewModels
                     return;
             }
 
-            await _suppliers.AddTransactionAsync(EditId, SupplierTransactionType.Payment, PaymentAmount,
-                note: string.IsNullOrWhiteSpace(PaymentNotes) ? "تسديد دفعة من الحساب" : PaymentNotes);
+            await _suppliers.AddTransactionAsync(EditId, SupplierTransactionType.CashPayment, PaymentAmount, invoiceNumber: null,
+                notes: string.IsNullOrWhiteSpace(PaymentNotes) ? "تسديد دفعة من الحساب" : PaymentNotes);
 
             _snackbar.Show($"تم تسديد {PaymentAmount:N0} د.ع للمورد ({SupplierName})");
             // The payment fields are reset only after the service call succeeds. On a failure,

@@ -94,19 +94,19 @@ public partial class UpdateStatusViewModel : ObservableObject
     public IReadOnlyList<PaymentMethod> PaymentMethods { get; } = Enum.GetValues<PaymentMethod>();
     public IReadOnlyList<string> WarrantyOptions { get; } = WarrantyPresets.All;
     public bool HasAddedLines => AddedLines.Count > 0;
-    public bool IsRejection => SelectedStatus == DeviceStatus.ClientRejected;
+    public bool IsRejection => SelectedStatus == DeviceStatus.CustomerRejected;
     public bool IsCancellation => SelectedStatus == DeviceStatus.Cancelled;
     public bool ShowRefundOption => IsCancellation && Paid > 0m;
     public string RefundLabel => $"إرجاع المبلغ المدفوع ({Paid:N0} د.ع) للعميل من الصندوق";
     public bool CanReportAdditionalFault =>
         !IsAdditionalFault &&
-        SelectedStatus is not (DeviceStatus.Delivered or DeviceStatus.Cancelled or DeviceStatus.ClientRejected);
+        SelectedStatus is not (DeviceStatus.Delivered or DeviceStatus.Cancelled or DeviceStatus.CustomerRejected);
 
     [RelayCommand]
     private void StartAdditionalFault()
     {
         IsAdditionalFault = true;
-        SelectedStatus = DeviceStatus.WaitingApproval;
+        SelectedStatus = DeviceStatus.AwaitingApproval;
         if (CanSendWhatsApp) SendWhatsApp = true;
         OnPropertyChanged(nameof(CanReportAdditionalFault));
     }
@@ -119,7 +119,7 @@ public partial class UpdateStatusViewModel : ObservableObject
         OnPropertyChanged(nameof(CanReportAdditionalFault));
     }
 
-    public bool IsQuote => SelectedStatus == DeviceStatus.WaitingApproval;
+    public bool IsQuote => SelectedStatus == DeviceStatus.AwaitingApproval;
     public bool CanAddParts => !IsRejection && !IsCancellation;
     public string FinalCostHint => IsRejection || IsCancellation ? "أجور الفحص (إن وُجدت)" : IsQuote ? "التكلفة الإجمالية المقترحة على العميل" : "التكلفة النهائية";
     public string WhatsAppLabel => IsQuote
@@ -260,7 +260,7 @@ public partial class UpdateStatusViewModel : ObservableObject
         {
             var name = deviceName.ToLowerInvariant();
             if (name.StartsWith("iphone") || name.StartsWith("ipad") || name.Contains("ios") || name.StartsWith("apple"))
-                platform = DevicePlatform.Ios;
+                platform = DevicePlatform.iOS;
             else if (name.StartsWith("samsung") || name.StartsWith("galaxy") || name.StartsWith("xiaomi") ||
                      name.StartsWith("redmi") || name.StartsWith("huawei") || name.StartsWith("honor") ||
                      name.StartsWith("oppo") || name.StartsWith("vivo") || name.StartsWith("realme") ||
@@ -285,7 +285,7 @@ public partial class UpdateStatusViewModel : ObservableObject
         else if (platform is not null)
         {
             filtered = _allCatalog.Where(c => c.Platform.IsAvailableFor(platform)).ToList();
-            var platformLabel = platform == DevicePlatform.Ios ? "Apple / iOS" : platform == DevicePlatform.Android ? "Android" : platform.ToString();
+            var platformLabel = platform == DevicePlatform.iOS ? "Apple / iOS" : platform == DevicePlatform.Android ? "Android" : platform.ToString();
             CatalogHint = $"قطع وخدمات خاصة بنظام {platformLabel}";
         }
         else
@@ -537,14 +537,14 @@ public partial class UpdateStatusViewModel : ObservableObject
         OnPropertyChanged(nameof(CanReportAdditionalFault));
         // The additional-fault mode only applies to WaitingApproval. Leaving that status drops the
         // fault text.
-        if (value != DeviceStatus.WaitingApproval && IsAdditionalFault) CancelAdditionalFault();
+        if (value != DeviceStatus.AwaitingApproval && IsAdditionalFault) CancelAdditionalFault();
         OnPropertyChanged(nameof(ShowRefundOption));
         OnPropertyChanged(nameof(RefundLabel));
         OnPropertyChanged(nameof(IsQuote));
         OnPropertyChanged(nameof(CanAddParts));
         OnPropertyChanged(nameof(FinalCostHint));
         OnPropertyChanged(nameof(WhatsAppLabel));
-        if (value == DeviceStatus.ClientRejected)
+        if (value == DeviceStatus.CustomerRejected)
         {
             // The list is copied first because RemovePart changes AddedLines. Each removal lowers
             // FinalCost, and the cost is then reset outright.
@@ -559,7 +559,7 @@ public partial class UpdateStatusViewModel : ObservableObject
             FinalCost = 0m;
             RefundCustomer = true;
         }
-        else if (value == DeviceStatus.WaitingApproval && CanSendWhatsApp)
+        else if (value == DeviceStatus.AwaitingApproval && CanSendWhatsApp)
         {
             SendWhatsApp = true;
         }
@@ -595,7 +595,7 @@ public partial class UpdateStatusViewModel : ObservableObject
                 // WhatsApp text needs the full model (lines for the approval estimate),
                 // so re-read with details when the status message builder requires it.
                 var message = updated;
-                if (updated.Status == DeviceStatus.WaitingApproval)
+                if (updated.Status == DeviceStatus.AwaitingApproval)
                 {
                     await using var detailsContext = _unitOfWorkFactory();
                     message = await detailsContext.Devices.GetWithDetailsAsync(updated.Id) ?? updated;
@@ -619,11 +619,11 @@ public partial class UpdateStatusViewModel : ObservableObject
 
     private string BuildStatusMessage(DeviceOrder order) => order.Status switch
     {
-        DeviceStatus.WaitingApproval when IsAdditionalFault =>
+        DeviceStatus.AwaitingApproval when IsAdditionalFault =>
             _whatsApp.BuildMessage(WhatsAppTemplate.AdditionalFault, order).Replace("{AdditionalFault}", AdditionalFault.Trim()),
-        DeviceStatus.WaitingApproval => _whatsApp.BuildMessage(WhatsAppTemplate.ApprovalRequest, order),
-        DeviceStatus.Ready or DeviceStatus.Delivered => _whatsApp.BuildMessage(WhatsAppTemplate.ReadyForPickup, order),
-        DeviceStatus.Cancelled => _whatsApp.BuildMessage(WhatsAppTemplate.Cancelled, order),
+        DeviceStatus.AwaitingApproval => _whatsApp.BuildMessage(WhatsAppTemplate.ApprovalRequest, order),
+        DeviceStatus.Repaired or DeviceStatus.Delivered => _whatsApp.BuildMessage(WhatsAppTemplate.RepairCompleted, order),
+        DeviceStatus.Cancelled => _whatsApp.BuildMessage(WhatsAppTemplate.RepairFailed, order),
         _ => $"مرحباً {order.CustomerName}،\nحالة جهازكم ({order.DeviceName}) الآن: {order.Status.ToLabel()}"
     };
 }

@@ -62,8 +62,8 @@ public partial class UsersViewModel : ObservableObject, Dralarix.WPF.Navigation.
 
     public bool IsFixedCommission
     {
-        get => CommissionType == CommissionType.FixedPerDevice;
-        set { if (value) CommissionType = CommissionType.FixedPerDevice; }
+        get => CommissionType == CommissionType.FixedAmount;
+        set { if (value) CommissionType = CommissionType.FixedAmount; }
     }
 
     /// <summary>عنوان حقل قيمة العمولة يتغيّر مع نوعها.</summary>

@@ -43,12 +43,12 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
         TemplateGroups =
         [
             new TemplateGroup(WhatsAppTemplate.DeviceReceived, "استلام الجهاز", options.GetTemplates(WhatsAppTemplate.DeviceReceived)),
-            new TemplateGroup(WhatsAppTemplate.RepairDone, "انتهاء الإصلاح", options.GetTemplates(WhatsAppTemplate.RepairDone)),
+            new TemplateGroup(WhatsAppTemplate.RepairCompleted, "انتهاء الإصلاح", options.GetTemplates(WhatsAppTemplate.RepairCompleted)),
             new TemplateGroup(WhatsAppTemplate.RepairFailed, "تعذر الإصلاح", options.GetTemplates(WhatsAppTemplate.RepairFailed)),
-            new TemplateGroup(WhatsAppTemplate.ReceiptReminder, "تذكير الاستلام", options.GetTemplates(WhatsAppTemplate.ReceiptReminder)),
-            new TemplateGroup(WhatsAppTemplate.FeedbackRequest, "طلب التقييم", options.GetTemplates(WhatsAppTemplate.FeedbackRequest)),
-            new TemplateGroup(WhatsAppTemplate.InitialQuote, "عرض السعر بعد الفحص", options.GetTemplates(WhatsAppTemplate.InitialQuote)),
-            new TemplateGroup(WhatsAppTemplate.AdditionalFaultQuote, "عطل إضافي (إعادة تسعير)", options.GetTemplates(WhatsAppTemplate.AdditionalFaultQuote)),
+            new TemplateGroup(WhatsAppTemplate.PickupReminder, "تذكير الاستلام", options.GetTemplates(WhatsAppTemplate.PickupReminder)),
+            new TemplateGroup(WhatsAppTemplate.Feedback, "طلب التقييم", options.GetTemplates(WhatsAppTemplate.Feedback)),
+            new TemplateGroup(WhatsAppTemplate.ApprovalRequest, "عرض السعر بعد الفحص", options.GetTemplates(WhatsAppTemplate.ApprovalRequest)),
+            new TemplateGroup(WhatsAppTemplate.AdditionalFault, "عطل إضافي (إعادة تسعير)", options.GetTemplates(WhatsAppTemplate.AdditionalFault)),
         ];
         // The list is never empty, so the first group is always a valid initial selection.
         _selectedTemplateGroup = TemplateGroups[0];
@@ -58,8 +58,8 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
 
     public IReadOnlyList<HiddenModeOption> HiddenModes { get; } =
     [
-        new(WhatsAppHiddenMode.HeadlessBrowser, "متصفح بلا واجهة (موصى به)"),
-        new(WhatsAppHiddenMode.OffScreenWindow, "نافذة مخفية خارج الشاشة"),
+        new(WhatsAppHiddenMode.Headless, "متصفح بلا واجهة (موصى به)"),
+        new(WhatsAppHiddenMode.OffScreen, "نافذة مخفية خارج الشاشة"),
     ];
 
     /// <summary>
