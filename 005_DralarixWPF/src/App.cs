@@ -93,6 +93,7 @@ public partial class App : Application
         // ViewModels (transient so each dialog / page gets a fresh instance).
         services.AddTransient<LoginViewModel>();
         services.AddTransient<InitialSetupViewModel>();
+        services.AddTransient<CloudLoginViewModel>();
         services.AddTransient<MainViewModel>();
         services.AddTransient<DashboardViewModel>();
         services.AddTransient<NewOrderViewModel>();

@@ -833,11 +833,11 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
         IsDiagnosisOnly = device.IsDiagnosisOnly;
         DeviceModel = device.Model;
         DeviceLockType = device.LockType;
-        DevicePassword = device.LockType == DeviceLockType.Password ? device.LockValue : string.Empty;
-        DevicePattern = device.LockType == DeviceLockType.Pattern ? device.LockValue : string.Empty;
-        Accessories = device.Accessories;
+        DevicePassword = device.LockType == DeviceLockType.Password ? device.LockValue ?? string.Empty : string.Empty;
+        DevicePattern = device.LockType == DeviceLockType.Pattern ? device.LockValue ?? string.Empty : string.Empty;
+        Accessories = device.Accessories ?? string.Empty;
         Problem = device.Problem;
-        Notes = device.Notes;
+        Notes = device.Notes ?? string.Empty;
         LaborCost = device.LaborCost;
         Discount = device.Discount;
         foreach (var line in device.Lines) AddFormLine(line);
