@@ -18,20 +18,20 @@ public partial class MainViewModel : ObservableObject, IDisposable
 {
     private static readonly NavItem[] AllItems =
     [
-        new(AppPage.Dashboard, "الرئيسية", PackIconKind.ViewDashboard),
-        new(AppPage.NewOrder, "استلام جهاز", PackIconKind.PlusCircleOutline, nameof(AppUser.CanAddOrder)),
-        new(AppPage.Devices, "سجل الأجهزة", PackIconKind.Cellphone),
+        new(AppPage.Dashboard, "الرئيسية", PackIconKind.ViewDashboardOutline),
+        new(AppPage.NewOrder, "استلام جهاز", PackIconKind.PlusBoxOutline, nameof(AppUser.CanAddOrder)),
+        new(AppPage.Devices, "سجل الأجهزة", PackIconKind.CellphoneCog),
         new(AppPage.Compatibilities, "توافق القطع", PackIconKind.LinkVariant),
         new(AppPage.Inventory, "المخزن", PackIconKind.Warehouse, nameof(AppUser.CanViewInventory)),
-        new(AppPage.Purchasing, "طلبات الشراء", PackIconKind.CartArrowDown, nameof(AppUser.CanViewInventory)),
-        new(AppPage.Suppliers, "الموردون", PackIconKind.HandTruck, nameof(AppUser.CanManageSuppliers)),
-        new(AppPage.Reports, "التقارير المالية", PackIconKind.ChartLine, nameof(AppUser.CanViewFinancials)),
+        new(AppPage.Purchasing, "طلبات الشراء", PackIconKind.CartOutline, nameof(AppUser.CanViewInventory)),
+        new(AppPage.Suppliers, "الموردون", PackIconKind.TruckOutline, nameof(AppUser.CanManageSuppliers)),
+        new(AppPage.Reports, "التقارير المالية", PackIconKind.ChartBar, nameof(AppUser.CanViewFinancials)),
         new(AppPage.ShiftClosing, "تقفيل الوردية", PackIconKind.CashRegister, nameof(AppUser.CanCloseShift)),
-        new(AppPage.TechnicianAccounts, "حسابات الفنيين", PackIconKind.Wallet, nameof(AppUser.CanViewFinancials)),
+        new(AppPage.TechnicianAccounts, "حسابات الفنيين", PackIconKind.AccountHardHat, nameof(AppUser.CanViewFinancials)),
         new(AppPage.WhatsApp, "واتساب", PackIconKind.Whatsapp, nameof(AppUser.CanSendWhatsApp)),
-        new(AppPage.Users, "المستخدمون", PackIconKind.AccountGroup, nameof(AppUser.CanManageUsers)),
-        new(AppPage.AuditLog, "سجل المراقبة", PackIconKind.ClipboardTextClock, nameof(AppUser.CanManageUsers)),
-        new(AppPage.Settings, "الإعدادات", PackIconKind.Cog, nameof(AppUser.CanAccessSettings)),
+        new(AppPage.Users, "المستخدمون", PackIconKind.AccountMultiple, nameof(AppUser.CanManageUsers)),
+        new(AppPage.AuditLog, "سجل المراقبة", PackIconKind.History, nameof(AppUser.CanManageUsers)),
+        new(AppPage.Settings, "الإعدادات", PackIconKind.CogOutline, nameof(AppUser.CanAccessSettings)),
     ];
 
     private readonly IServiceProvider _services;
