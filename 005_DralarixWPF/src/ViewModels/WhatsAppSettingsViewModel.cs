@@ -71,7 +71,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
     public IReadOnlyList<TemplateGroup> TemplateGroups { get; }
 
     public string Placeholders =>
-        "{CustomerName}  {DeviceName}  {ReceiptNumber}  {RemainingCost}  {FinalCost}  {Cost}  {WarrantyDays}  {Notes}  {TrackingLink}";
+        "{CustomerName}  {DeviceName}  {ReceiptNumber}  {RemainingCost}  {FinalCost}  {Cost}  {WarrantyDays}  {Notes}  {TrackingLink}  {Diagnosis}  {Parts}  {AdditionalFault}";
 
     /// <summary>
     /// Runs the same validation and persistence as the Save button.
