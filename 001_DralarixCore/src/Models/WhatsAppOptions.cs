@@ -70,6 +70,11 @@ namespace Dralarix.Core.Models
             "أهلاً {CustomerName}،\nنأسف لإبلاغكم بأن {DeviceName} غير قابل للإصلاح حالياً.\n{Notes}\nيسعدنا استقبالكم لاستلامه في أي وقت."
         };
 
+        /// <summary>قوالب رسالة إنهاء الأمر (تسليم الجهاز أو إلغاء الصيانة).</summary>
+        public List<string> OrderFinishedTemplates { get; set; } = new List<string>
+        {
+            "مرحباً {CustomerName}،\nتم إغلاق أمر صيانة جهازكم ({DeviceName}) بإيصال رقم {ReceiptNumber}.\nشكراً لتعاملكم معنا."
+        };
         /// <summary>قوالب رسالة تذكير الاستلام.</summary>
         public List<string> PickupReminderTemplates { get; set; } = new List<string>
         {
@@ -113,6 +118,7 @@ namespace Dralarix.Core.Models
                 WhatsAppTemplate.Feedback => FeedbackTemplates,
                 WhatsAppTemplate.ApprovalRequest => ApprovalRequestTemplates,
                 WhatsAppTemplate.AdditionalFault => AdditionalFaultTemplates,
+                WhatsAppTemplate.OrderFinished => OrderFinishedTemplates,
                 _ => new List<string>()
             };
             // Blank or whitespace-only variants are dropped here as well as in SetTemplates,
@@ -141,6 +147,7 @@ namespace Dralarix.Core.Models
                 case WhatsAppTemplate.Feedback: FeedbackTemplates = cleaned; break;
                 case WhatsAppTemplate.ApprovalRequest: ApprovalRequestTemplates = cleaned; break;
                 case WhatsAppTemplate.AdditionalFault: AdditionalFaultTemplates = cleaned; break;
+                case WhatsAppTemplate.OrderFinished: OrderFinishedTemplates = cleaned; break;
             }
         }
         #endregion

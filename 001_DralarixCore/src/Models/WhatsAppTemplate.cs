@@ -12,4 +12,6 @@ public enum WhatsAppTemplate
     Feedback,
     ApprovalRequest,
     AdditionalFault,
+    /// <summary>A delivered or cancelled order: the closing message.</summary>
+    OrderFinished,
 }
