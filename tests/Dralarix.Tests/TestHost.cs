@@ -26,7 +26,7 @@ public static class TestHost
         var services = new ServiceCollection();
         services.AddDralarixData(connectionString ?? NewDatabase());
         services.AddDralarixServices();
-        // Registered after AddDralarixServices, this session takes the place of the program's.
+        // AddDralarixServices registers the program's session; this one, registered after it, starts signed in.
         services.AddSingleton<IUserSession>(new TestSession(userName is null ? null : new AppUser { UserName = userName, IsAdmin = true }));
         return services.BuildServiceProvider();
     }

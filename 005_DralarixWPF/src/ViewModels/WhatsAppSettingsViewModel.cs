@@ -43,23 +43,23 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
         TemplateGroups =
         [
             new TemplateGroup(WhatsAppTemplate.DeviceReceived, "استلام الجهاز", options.GetTemplates(WhatsAppTemplate.DeviceReceived)),
-            new TemplateGroup(WhatsAppTemplate.RepairDone, "انتهاء الإصلاح", options.GetTemplates(WhatsAppTemplate.RepairDone)),
+            new TemplateGroup(WhatsAppTemplate.RepairCompleted, "انتهاء الإصلاح", options.GetTemplates(WhatsAppTemplate.RepairCompleted)),
             new TemplateGroup(WhatsAppTemplate.RepairFailed, "تعذر الإصلاح", options.GetTemplates(WhatsAppTemplate.RepairFailed)),
-            new TemplateGroup(WhatsAppTemplate.ReceiptReminder, "تذكير الاستلام", options.GetTemplates(WhatsAppTemplate.ReceiptReminder)),
-            new TemplateGroup(WhatsAppTemplate.FeedbackRequest, "طلب التقييم", options.GetTemplates(WhatsAppTemplate.FeedbackRequest)),
-            new TemplateGroup(WhatsAppTemplate.InitialQuote, "عرض السعر بعد الفحص", options.GetTemplates(WhatsAppTemplate.InitialQuote)),
-            new TemplateGroup(WhatsAppTemplate.AdditionalFaultQuote, "عطل إضافي (إعادة تسعير)", options.GetTemplates(WhatsAppTemplate.AdditionalFaultQuote)),
+            new TemplateGroup(WhatsAppTemplate.PickupReminder, "تذكير الاستلام", options.GetTemplates(WhatsAppTemplate.PickupReminder)),
+            new TemplateGroup(WhatsAppTemplate.Feedback, "طلب التقييم", options.GetTemplates(WhatsAppTemplate.Feedback)),
+            new TemplateGroup(WhatsAppTemplate.ApprovalRequest, "عرض السعر بعد الفحص", options.GetTemplates(WhatsAppTemplate.ApprovalRequest)),
+            new TemplateGroup(WhatsAppTemplate.AdditionalFault, "عطل إضافي (إعادة تسعير)", options.GetTemplates(WhatsAppTemplate.AdditionalFault)),
         ];
         // The list is never empty, so the first group is always a valid initial selection.
         _selectedTemplateGroup = TemplateGroups[0];
 
-        ApplyAccount(whatsAppSession.Account);
+        ApplyAccount(whatsAppSession.Account ?? WhatsAppAccountInfo.NotLinked);
     }
 
     public IReadOnlyList<HiddenModeOption> HiddenModes { get; } =
     [
-        new(WhatsAppHiddenMode.HeadlessBrowser, "متصفح بلا واجهة (موصى به)"),
-        new(WhatsAppHiddenMode.OffScreenWindow, "نافذة مخفية خارج الشاشة"),
+        new(WhatsAppHiddenMode.Headless, "متصفح بلا واجهة (موصى به)"),
+        new(WhatsAppHiddenMode.OffScreen, "نافذة مخفية خارج الشاشة"),
     ];
 
     /// <summary>
@@ -71,7 +71,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
     public IReadOnlyList<TemplateGroup> TemplateGroups { get; }
 
     public string Placeholders =>
-        "{CustomerName}  {DeviceName}  {ReceiptNumber}  {RemainingCost}  {FinalCost}  {Cost}  {WarrantyDays}  {Notes}  {TrackingLink}";
+        "{CustomerName}  {DeviceName}  {ReceiptNumber}  {RemainingCost}  {FinalCost}  {Cost}  {WarrantyDays}  {Notes}  {TrackingLink}  {Diagnosis}  {Parts}  {AdditionalFault}";
 
     /// <summary>
     /// Runs the same validation and persistence as the Save button.
@@ -104,7 +104,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
             await _whatsApp.SendAsync(TestPhone, "رسالة تجريبية من نظام صيانجي");
             // Reads the session's current account after the send, so the connection state shown
             // reflects whatever the send did to the session.
-            ApplyAccount(_whatsAppSession.Account);
+            ApplyAccount(_whatsAppSession.Account ?? WhatsAppAccountInfo.NotLinked);
         }
         finally
         {
@@ -167,7 +167,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
     }
 
     /// <summary>ينفّذ عملية المتصفح ثم يُظهر حالة الحساب المُرتبط.</summary>
-    private async Task RunBrowserAsync(string busyText, Func<CancellationToken, Task<WhatsAppAccountInfo>> operation)
+    private async Task RunBrowserAsync(string busyText, Func<CancellationToken, Task<WhatsAppAccountInfo?>> operation)
     {
         IsBusy = true;
         BusyText = busyText;
@@ -175,7 +175,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
         {
             // CancellationToken.None: nothing on this screen can cancel a running browser
             // operation; it ends only when the operation itself returns or throws.
-            var account = await operation(CancellationToken.None);
+            var account = await operation(CancellationToken.None) ?? WhatsAppAccountInfo.NotLinked;
             ApplyAccount(account);
             // A missing StatusMessage on a disconnected account falls back to a generic "not
             // connected" text.
