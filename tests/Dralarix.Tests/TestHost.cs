@@ -2,6 +2,7 @@ using Dralarix.Core.Entities;
 using Dralarix.Core.Interfaces;
 using Dralarix.Core.Models;
 using Dralarix.Data;
+using Dralarix.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dralarix.Tests;
@@ -24,9 +25,13 @@ public static class TestHost
     {
         var services = new ServiceCollection();
         services.AddDralarixData(connectionString ?? NewDatabase());
-        // AddDralarixServices registers the program's session; until Services join the build, this one stands in.
-        services.AddSingleton<IUserSession>(new TestSession(userName is null ? null : new AppUser { UserName = userName, IsAdmin = true }));
-        return services.BuildServiceProvider();
+        services.AddDralarixServices();
+        // No worker implements IStockMonitor yet; this one counts the checks asked of it.
+        services.AddSingleton<IStockMonitor, StockChecks>();
+        var provider = services.BuildServiceProvider();
+        if (userName is not null)
+            provider.GetRequiredService<IUserSession>().SignIn(new AppUser { UserName = userName, IsAdmin = true });
+        return provider;
     }
 
     /// <summary><see cref="Build"/> on a new database, started as the program starts it (DbInitializer.InitializeAsync).</summary>
@@ -40,16 +45,22 @@ public static class TestHost
     /// <summary>A new unit of work, as the program's view models and services take one.</summary>
     public static IUnitOfWork UnitOfWork(this IServiceProvider services) => services.GetRequiredService<Func<IUnitOfWork>>()();
 
-    private sealed class TestSession(AppUser? user) : IUserSession
+    /// <summary>
+    /// A new database on which the first admin has been created and signed in, as on the program's
+    /// first run.
+    /// </summary>
+    public static async Task<ServiceProvider> OpenShopAsync()
     {
-        public AppUser? CurrentUser { get; private set; } = user;
-        public bool IsAuthenticated => CurrentUser is not null;
-        public string UserName => CurrentUser?.UserName ?? string.Empty;
-        public void SignIn(AppUser user) => CurrentUser = user;
-        public void SignOut() => CurrentUser = null;
-        public bool Can(Func<AppUser, bool> permission) => CurrentUser?.Has(permission) ?? false;
-        public void Demand(Func<AppUser, bool> permission, string action) { if (!Can(permission)) throw new BusinessRuleException("لا تملك صلاحية " + action); }
-        public void Refresh(AppUser user) => CurrentUser = user;
-        public event EventHandler? CurrentUserChanged { add { } remove { } }
+        var services = await StartAsync(userName: null);
+        var admin = await services.GetRequiredService<DbInitializer>().CreateFirstAdminAsync("مركز النور", "المدير", "admin", "secret");
+        services.GetRequiredService<IUserSession>().SignIn(admin);
+        return services;
+    }
+
+    public sealed class StockChecks : IStockMonitor
+    {
+        public int Requested { get; private set; }
+        public event EventHandler<IReadOnlyList<LowStockAlert>>? LowStockDetected { add { } remove { } }
+        public void RequestCheck() => Requested++;
     }
 }
