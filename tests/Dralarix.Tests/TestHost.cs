@@ -1,6 +1,5 @@
 using Dralarix.Core.Entities;
 using Dralarix.Core.Interfaces;
-using Dralarix.Core.Models;
 using Dralarix.Data;
 using Dralarix.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -26,8 +25,6 @@ public static class TestHost
         var services = new ServiceCollection();
         services.AddDralarixData(connectionString ?? NewDatabase());
         services.AddDralarixServices();
-        // No worker implements IStockMonitor yet; this one counts the checks asked of it.
-        services.AddSingleton<IStockMonitor, StockChecks>();
         var provider = services.BuildServiceProvider();
         if (userName is not null)
             provider.GetRequiredService<IUserSession>().SignIn(new AppUser { UserName = userName, IsAdmin = true });
@@ -55,12 +52,5 @@ public static class TestHost
         var admin = await services.GetRequiredService<DbInitializer>().CreateFirstAdminAsync("مركز النور", "المدير", "admin", "secret");
         services.GetRequiredService<IUserSession>().SignIn(admin);
         return services;
-    }
-
-    public sealed class StockChecks : IStockMonitor
-    {
-        public int Requested { get; private set; }
-        public event EventHandler<IReadOnlyList<LowStockAlert>>? LowStockDetected { add { } remove { } }
-        public void RequestCheck() => Requested++;
     }
 }

@@ -17,6 +17,24 @@ public class StockTests
     private static Task<Supplier> SupplierAsync(IServiceProvider services)
         => services.GetRequiredService<ISupplierService>().SaveSupplierAsync(new Supplier { SupplierName = " مورد الشاشات ", Phone = "0770" });
 
+    /// <summary>
+    /// Runs a stock change and waits for the stock monitor, which InventoryService asks for a check
+    /// after each change, to draft the item and report it.
+    /// </summary>
+    private static async Task<LowStockAlert> DraftedAsync(IServiceProvider services, Func<Task> change, string itemName)
+    {
+        var drafted = new TaskCompletionSource<LowStockAlert>();
+        EventHandler<IReadOnlyList<LowStockAlert>> seen = (_, alerts) =>
+        {
+            if (alerts.FirstOrDefault(a => a.ItemName == itemName) is { } alert) drafted.TrySetResult(alert);
+        };
+        var monitor = services.GetRequiredService<IStockMonitor>();
+        monitor.LowStockDetected += seen;
+        await change();
+        try { return await drafted.Task.WaitAsync(TimeSpan.FromSeconds(30)); }
+        finally { monitor.LowStockDetected -= seen; }
+    }
+
     private static async Task<decimal> BalanceAsync(IServiceProvider services, int supplierId)
     {
         await using var uow = services.UnitOfWork();
@@ -54,7 +72,7 @@ public class StockTests
 
         var screen = await inventory.SaveItemAsync(Part("شاشة", 5, 2, 2000, supplier.Id), "admin", paidToSupplier: 4000);
         await inventory.SaveItemAsync(Part("شاشة", 4, 2, 2000, supplier.Id, id: screen.Id), "admin");
-        await inventory.TransferToWasteAsync(screen.Id, 2, " كسر ", "admin");
+        var alert = await DraftedAsync(services, () => inventory.TransferToWasteAsync(screen.Id, 2, " كسر ", "admin"), "شاشة");
         var cover = await inventory.SaveItemAsync(Part("غطاء", 1, 0, 500), "admin");
         await inventory.DeleteItemAsync(cover.Id);
 
@@ -70,7 +88,7 @@ public class StockTests
         }
         var report = await services.GetRequiredService<IReportService>().GetFinancialReportAsync(DateTime.Today, DateTime.Today);
         Assert.Equal(("شاشة", 2), (Assert.Single(report.LowStock).ItemName, report.LowStock[0].Quantity));
-        Assert.Equal(4, ((TestHost.StockChecks)services.GetRequiredService<IStockMonitor>()).Requested);
+        Assert.Equal((2, 2), (alert.Quantity, alert.MinQuantity));
     }
 
     [Fact]
@@ -130,12 +148,12 @@ public class StockTests
         var inventory = services.GetRequiredService<IInventoryService>();
         var purchasing = services.GetRequiredService<IPurchasingService>();
         var supplier = await SupplierAsync(services);
-        var screen = await inventory.SaveItemAsync(Part("شاشة", 1, 2, 1000, supplier.Id), "admin");
-        await inventory.SaveItemAsync(Part("بطارية", 0, 1, 500, supplier.Id), "admin");
+        InventoryItem screen = null!;
+        var screenAlert = await DraftedAsync(services, async () => screen = await inventory.SaveItemAsync(Part("شاشة", 1, 2, 1000, supplier.Id), "admin"), "شاشة");
+        var batteryAlert = await DraftedAsync(services, () => inventory.SaveItemAsync(Part("بطارية", 0, 1, 500, supplier.Id), "admin"), "بطارية");
 
-        var alerts = await purchasing.DraftForLowStockAsync("admin");
         var draft = Assert.Single(await purchasing.GetOrdersAsync());
-        Assert.Equal([draft.Id, draft.Id], alerts.Select(a => a.PurchaseOrderId));
+        Assert.Equal([draft.Id, draft.Id], new[] { screenAlert.PurchaseOrderId, batteryAlert.PurchaseOrderId });
         Assert.Equal([3, 2], draft.Lines.OrderBy(l => l.ItemId).Select(l => l.Quantity));
         var line = draft.Lines.Single(l => l.ItemId == screen.Id);
         await purchasing.UpdateLineQuantityAsync(line.Id, 5);
@@ -160,8 +178,8 @@ public class StockTests
     {
         await using var services = await TestHost.OpenShopAsync();
         var purchasing = services.GetRequiredService<IPurchasingService>();
-        var screen = await services.GetRequiredService<IInventoryService>().SaveItemAsync(Part("شاشة", 0, 1, 1000), "admin");
-        await purchasing.DraftForLowStockAsync("admin");
+        InventoryItem screen = null!;
+        await DraftedAsync(services, async () => screen = await services.GetRequiredService<IInventoryService>().SaveItemAsync(Part("شاشة", 0, 1, 1000), "admin"), "شاشة");
         Assert.Empty(await purchasing.DraftForLowStockAsync("admin"));
         var order = Assert.Single(await purchasing.GetOrdersAsync());
         var lines = new[] { new ReceiveLine(order.Lines.Single().Id, screen.Id, 2, 1000) };
