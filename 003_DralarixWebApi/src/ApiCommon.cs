@@ -7,7 +7,7 @@ namespace Dralarix.Web.Api;
 internal static class ApiCommon
 {
     /// <summary>جلب المستخدم الحالي والتأكد من صلاحيته كالسطح المكتبي.</summary>
-    public static AppUser User(IUserSession session) => session.User ?? throw new UnauthorizedAccessException();
+    public static AppUser User(IUserSession session) => session.CurrentUser ?? throw new UnauthorizedAccessException();
 
     /// <summary>
     /// Admins pass every check without the feature flag being read. The feature text only appears

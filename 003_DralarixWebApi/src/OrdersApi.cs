@@ -313,11 +313,11 @@ internal static partial class OrdersApi
         if (!string.IsNullOrEmpty(additionalFault))
         {
             // Reporting an additional fault always overrides the requested status with
-            // WaitingApproval and appends the fault after the existing notes, one per line; empty
+            // AwaitingApproval and appends the fault after the existing notes, one per line; empty
             // note text is dropped so no blank first line appears.
             request = request with
             {
-                Status = DeviceStatus.WaitingApproval,
+                Status = DeviceStatus.AwaitingApproval,
                 TechnicalNotes = string.Join("\n", new[]
                 {
                     (request.TechnicalNotes ?? order.TechnicalNotes ?? string.Empty).Trim(),
@@ -361,9 +361,9 @@ internal static partial class OrdersApi
         }, user.UserName);
 
         var quoteSent = false;
-        // The quote goes out only when the saved result is WaitingApproval, not the requested one,
+        // The quote goes out only when the saved result is AwaitingApproval, not the requested one,
         // and only if the user may send messages.
-        if (updated.Status == DeviceStatus.WaitingApproval && user.Has(u => u.CanSendWhatsApp))
+        if (updated.Status == DeviceStatus.AwaitingApproval && user.Has(u => u.CanSendWhatsApp))
         {
             await using var details = unitOfWorkFactory();
             // A second unit of work reloads the order with its lines for the message; if that
@@ -372,7 +372,7 @@ internal static partial class OrdersApi
             // The send tasks are discarded, so the response does not wait for the messenger and
             // QuoteSent means a send was started, not that it was delivered.
             if (string.IsNullOrEmpty(additionalFault))
-                _ = whatsApp.SendTemplateAsync(WhatsAppTemplate.Quote, detailed);
+                _ = whatsApp.SendTemplateAsync(WhatsAppTemplate.ApprovalRequest, detailed);
             else
                 _ = whatsApp.SendAsync(detailed.CustomerPhone,
                     whatsApp.BuildMessage(WhatsAppTemplate.AdditionalFault, detailed)

@@ -41,8 +41,8 @@ internal static class SuppliersApi
             ApiCommon.Demand(session, u => u.CanManageSuppliers, "تسديد دفعات الموردين");
             // A blank or whitespace-only note is replaced by a default note that marks the payment
             // as made from the web.
-            await suppliers.AddTransactionAsync(id, SupplierTransactionType.Payment, request.Amount,
-                notes: string.IsNullOrWhiteSpace(request.Notes) ? "تسديد دفعة من الحساب (ويب)" : request.Notes);
+            await suppliers.AddTransactionAsync(id, SupplierTransactionType.CashPayment, request.Amount,
+                invoiceNumber: null, notes: string.IsNullOrWhiteSpace(request.Notes) ? "تسديد دفعة من الحساب (ويب)" : request.Notes);
             return Results.NoContent();
         });
     }
