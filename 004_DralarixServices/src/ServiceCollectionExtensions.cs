@@ -2,6 +2,7 @@ using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Dralarix.Core.Interfaces;
 using Dralarix.Core.Licensing;
+using Dralarix.Services.Compatibility;
 using Dralarix.Services.Customers;
 using Dralarix.Services.Inventory;
 using Dralarix.Services.Licensing;
@@ -46,6 +47,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IDeviceFingerprintService, DeviceFingerprintService>();
         services.AddSingleton<IAuthenticationService, AuthenticationService>();
         services.AddSingleton<ITrialSecurityService, TrialSecurityService>();
+
+        // Compatibility page and printer list (issue 6): one compatibility service per page, as its
+        // global search keeps the term's results between pages.
+        services.AddTransient<ICompatibilityService, CompatibilityService>();
+        services.AddSingleton<IPrinterCatalog, PrinterCatalog>();
 
         return services;
     }

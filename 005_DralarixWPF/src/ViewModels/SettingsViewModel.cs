@@ -478,7 +478,7 @@ public partial class SettingsViewModel : ObservableObject, IHotkeySave
         TrackingSecretKey = settings.TrackingSecretKey ?? string.Empty;
 
         Printers.Clear();
-        foreach (var name in await _printers.GetInstalledPrintersAsync())
+        foreach (var name in _printers.GetInstalledPrinters())
             Printers.Add(name);
 
         await LoadDeviceTypesAsync();

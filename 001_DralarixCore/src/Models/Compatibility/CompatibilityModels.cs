@@ -15,6 +15,26 @@ namespace Dralarix.Core.Models.Compatibility
     }
 
     /// <summary>
+    /// تصنيف في محفظة التوافق. Id is text, so the page can pass an empty one when none is chosen.
+    /// </summary>
+    public class CompatibilityCategory
+    {
+        public string Id { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string IconKind => CompatibilityHelper.ResolveCategoryIconKind(Name);
+    }
+
+    /// <summary>
+    /// قطعة ضمن تصنيف، يُبحث في الموديلات المتوافقة معها.
+    /// </summary>
+    public class CompatibilityPart
+    {
+        public string Id { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string IconKind => CompatibilityHelper.ResolvePartIconKind(Name);
+    }
+
+    /// <summary>
     /// يمثل تطابقاً مكتشفاً للموديل ضمن جهاز متوافق.
     /// </summary>
     public class CompatibilityMatchResult
