@@ -4,6 +4,7 @@ using Dralarix.Core.Interfaces;
 using Dralarix.Core.Licensing;
 using Dralarix.Core.Updates;
 using Dralarix.Services.Background;
+using Dralarix.Services.Compatibility;
 using Dralarix.Services.Customers;
 using Dralarix.Services.Inventory;
 using Dralarix.Services.Licensing;
@@ -14,7 +15,6 @@ using Dralarix.Services.Security;
 using Dralarix.Services.Suppliers;
 using Dralarix.Services.Tracking;
 using Dralarix.Services.WhatsApp;
-using Dralarix.Services.Background;
 using Dralarix.Services.Updates;
 
 namespace Dralarix.Services;
@@ -71,6 +71,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IWhatsAppService>(provider => provider.GetRequiredService<WhatsAppWebService>());
         services.AddSingleton<IWhatsAppSessionManager>(provider => provider.GetRequiredService<WhatsAppWebService>());
         services.AddSingleton<PickupReminderWorker>();
+
+        // Compatibility page and printer list (issue 6): one compatibility service per page, as its
+        // global search keeps the term's results between pages.
+        services.AddTransient<ICompatibilityService, CompatibilityService>();
+        services.AddSingleton<IPrinterCatalog, PrinterCatalog>();
 
         return services;
     }
