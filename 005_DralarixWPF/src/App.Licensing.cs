@@ -9,9 +9,9 @@ namespace Dralarix.WPF;
 public partial class App
 {
     /// <summary>
-    /// The licence gate at startup. True only for a valid saved subscription, a trial running on
-    /// this device, or a sign-in / trial start in the cloud-login window; the status is stored with
-    /// UpdateLicense. False ends the app.
+    /// The licence gate at startup. True only for a valid saved subscription, or a sign-in or a
+    /// running trial chosen in the cloud-login window; the status is stored with UpdateLicense.
+    /// False ends the app.
     /// </summary>
     private async Task<bool> EnsureLicenseAsync()
     {
@@ -20,18 +20,6 @@ public partial class App
         {
             UpdateLicense(status);
             return true;
-        }
-
-        var trial = _services!.GetRequiredService<ITrialSecurityService>();
-        if (trial.Evaluate().Status == TrialStatus.Active)
-        {
-            // StartOrContinue moves the last known date forward, which the clock check relies on.
-            var running = trial.StartOrContinue();
-            if (running.Status == TrialStatus.Active)
-            {
-                UpdateLicense(new LicenseStatus(LicenseMode.Trial, true, "وضع تجريبي", running.Message));
-                return true;
-            }
         }
 
         var viewModel = _services!.GetRequiredService<CloudLoginViewModel>();
