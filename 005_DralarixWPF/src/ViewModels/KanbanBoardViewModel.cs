@@ -114,8 +114,7 @@ public partial class KanbanBoardViewModel : ObservableObject
                 if (!_dialogs.ShowUpdateStatus(order, DeviceStatus.Delivered))
                     return;
             }
-            else if (column.Status is DeviceStatus.Repaired or DeviceStatus.NotRepaired
-                                     or DeviceStatus.Cancelled)
+            else if (column.Status is DeviceStatus.Repaired or DeviceStatus.Cancelled)
             {
                 // These statuses also go through the dialog.
                 if (!_dialogs.ShowUpdateStatus(order, column.Status))
@@ -123,14 +122,15 @@ public partial class KanbanBoardViewModel : ObservableObject
             }
             else
             {
-                // Other statuses save directly, carrying over the order's current notes, total and
-                // warranty unchanged.
+                // Other statuses save directly, carrying over the order's current notes, total,
+                // technician and warranty unchanged.
                 await _orders.UpdateStatusAsync(new StatusUpdateRequest
                 {
                     DeviceId = order.Id,
                     NewStatus = column.Status,
                     TechnicalNotes = order.TechnicalNotes,
                     FinalTotal = order.Total,
+                    TechnicianId = order.TechnicianId,
                     WarrantyDays = order.WarrantyDays
                 }, _session.UserName);
                 _snackbar.Show($"أمر رقم {order.Id}: {column.Title}");
