@@ -26,7 +26,7 @@ public static class TestHost
         var services = new ServiceCollection();
         services.AddDralarixData(connectionString ?? NewDatabase());
         services.AddDralarixServices();
-        // AddDralarixServices registers the program's session; this one, registered after it, takes its place.
+        // AddDralarixServices registers the program's session; this one, registered after it, starts signed in.
         services.AddSingleton<IUserSession>(new TestSession(userName is null ? null : new AppUser { UserName = userName, IsAdmin = true }));
         return services.BuildServiceProvider();
     }
