@@ -3,14 +3,10 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Dralarix.Core.Entities;
 using Dralarix.Core.Enums;
-using Dralarix.Core.Interfaces;
-using Dralarix.Core.Models;
 using Dralarix.Core.Security;
 using Dralarix.Data;
-using Dralarix.Services;
 using Dralarix.Web;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 
@@ -30,12 +26,7 @@ public sealed class LanSite : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var services = new ServiceCollection();
-        services.AddDralarixData(Database);
-        services.AddDralarixServices();
-        // Until the WhatsApp service is registered by AddDralarixServices, a silent one stands in for the status route.
-        services.TryAddSingleton<IWhatsAppService, SilentWhatsApp>();
-        Desktop = services.BuildServiceProvider();
+        Desktop = TestHost.Build(Database, userName: null);
         var initializer = Desktop.GetRequiredService<DbInitializer>();
         await initializer.InitializeAsync();
         await initializer.CreateFirstAdminAsync("مركز الاختبار", "المدير", "admin", "secret");
@@ -57,16 +48,6 @@ public sealed class LanSite : IAsyncLifetime
     {
         await Server.DisposeAsync();
         await Desktop.DisposeAsync();
-    }
-
-    private sealed class SilentWhatsApp : IWhatsAppService
-    {
-        public event EventHandler<WhatsAppSendResult>? MessageProcessed { add { } remove { } }
-        public string CleanPhoneNumber(string rawPhone) => rawPhone;
-        public string BuildMessage(WhatsAppTemplate template, DeviceOrder order) => string.Empty;
-        public string BuildSendUri(string cleanPhone, string message, bool useWeb) => string.Empty;
-        public Task<bool> SendAsync(string phone, string message, CancellationToken cancellationToken = default) => Task.FromResult(false);
-        public Task<bool> SendTemplateAsync(WhatsAppTemplate template, DeviceOrder order, CancellationToken cancellationToken = default) => Task.FromResult(false);
     }
 
     public static HttpClient Client() =>
