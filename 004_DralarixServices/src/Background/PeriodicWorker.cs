@@ -3,23 +3,21 @@ namespace Dralarix.Services.Background;
 /// <summary>
 /// Base of the background workers that App starts after each sign-in and stops before sign-out.
 /// Start is idempotent and may follow a Stop; each pass runs on the thread pool, one at a time,
-/// first after InitialDelay and then every Interval. A failing pass is skipped until the next one.
+/// first after the initial delay and then every interval. A failing pass is skipped until the next one.
 /// </summary>
 public abstract class PeriodicWorker : IDisposable
 {
     private readonly object _gate = new();
     private readonly SemaphoreSlim _pass = new(1, 1);
+    private readonly TimeSpan _interval;
+    private readonly TimeSpan _initialDelay;
     private CancellationTokenSource? _cts;
 
     protected PeriodicWorker(TimeSpan interval, TimeSpan? initialDelay = null)
     {
-        Interval = interval;
-        InitialDelay = initialDelay ?? TimeSpan.FromSeconds(10);
+        _interval = interval;
+        _initialDelay = initialDelay ?? TimeSpan.FromSeconds(10);
     }
-
-    public TimeSpan Interval { get; }
-    public TimeSpan InitialDelay { get; }
-    public bool IsRunning { get { lock (_gate) return _cts is not null; } }
 
     public void Start()
     {
@@ -55,13 +53,13 @@ public abstract class PeriodicWorker : IDisposable
     {
         try
         {
-            await Task.Delay(InitialDelay, cancellationToken);
+            await Task.Delay(_initialDelay, cancellationToken);
             while (!cancellationToken.IsCancellationRequested)
             {
                 try { await RunOnceAsync(cancellationToken); }
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { return; }
                 catch (Exception) { /* the next pass tries again */ }
-                await Task.Delay(Interval, cancellationToken);
+                await Task.Delay(_interval, cancellationToken);
             }
         }
         catch (OperationCanceledException) { }

@@ -65,7 +65,7 @@ public sealed class WhatsAppWebService : IWhatsAppService, IWhatsAppSessionManag
 
     public event EventHandler<WhatsAppSendResult>? MessageProcessed;
 
-    public WhatsAppAccountInfo? Account { get; private set; } = WhatsAppAccountInfo.NotLinked;
+    public WhatsAppAccountInfo Account { get; private set; } = WhatsAppAccountInfo.NotLinked;
 
     private static string WebUrl =>
         Environment.GetEnvironmentVariable(WhatsAppWebUrlVariable) is { Length: > 0 } url ? url.TrimEnd('/') + "/" : WhatsAppWebUrl;
@@ -177,7 +177,7 @@ public sealed class WhatsAppWebService : IWhatsAppService, IWhatsAppSessionManag
     /// Opens WhatsApp Web in a visible window for the phone to scan the QR code, and waits up to
     /// three minutes for the chat list; the window then closes and sends go on hidden.
     /// </summary>
-    public async Task<WhatsAppAccountInfo?> OpenForLoginAsync(CancellationToken cancellationToken = default)
+    public async Task<WhatsAppAccountInfo> OpenForLoginAsync(CancellationToken cancellationToken = default)
     {
         await UseBrowserAsync(null, async page =>
         {
@@ -196,7 +196,7 @@ public sealed class WhatsAppWebService : IWhatsAppService, IWhatsAppSessionManag
     }
 
     /// <summary>Opens the saved session hidden and reads the linked account, or finds none.</summary>
-    public async Task<WhatsAppAccountInfo?> CheckStatusAsync(CancellationToken cancellationToken = default)
+    public async Task<WhatsAppAccountInfo> CheckStatusAsync(CancellationToken cancellationToken = default)
     {
         await UseBrowserAsync(_options.HiddenMode, async page =>
         {

@@ -53,7 +53,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
         // The list is never empty, so the first group is always a valid initial selection.
         _selectedTemplateGroup = TemplateGroups[0];
 
-        ApplyAccount(whatsAppSession.Account ?? WhatsAppAccountInfo.NotLinked);
+        ApplyAccount(whatsAppSession.Account);
     }
 
     public IReadOnlyList<HiddenModeOption> HiddenModes { get; } =
@@ -104,7 +104,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
             await _whatsApp.SendAsync(TestPhone, "رسالة تجريبية من نظام صيانجي");
             // Reads the session's current account after the send, so the connection state shown
             // reflects whatever the send did to the session.
-            ApplyAccount(_whatsAppSession.Account ?? WhatsAppAccountInfo.NotLinked);
+            ApplyAccount(_whatsAppSession.Account);
         }
         finally
         {
@@ -167,7 +167,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
     }
 
     /// <summary>ينفّذ عملية المتصفح ثم يُظهر حالة الحساب المُرتبط.</summary>
-    private async Task RunBrowserAsync(string busyText, Func<CancellationToken, Task<WhatsAppAccountInfo?>> operation)
+    private async Task RunBrowserAsync(string busyText, Func<CancellationToken, Task<WhatsAppAccountInfo>> operation)
     {
         IsBusy = true;
         BusyText = busyText;
@@ -175,7 +175,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
         {
             // CancellationToken.None: nothing on this screen can cancel a running browser
             // operation; it ends only when the operation itself returns or throws.
-            var account = await operation(CancellationToken.None) ?? WhatsAppAccountInfo.NotLinked;
+            var account = await operation(CancellationToken.None);
             ApplyAccount(account);
             // A missing StatusMessage on a disconnected account falls back to a generic "not
             // connected" text.
