@@ -49,6 +49,7 @@ public partial class WhatsAppSettingsViewModel : ObservableObject, IHotkeySave
             new TemplateGroup(WhatsAppTemplate.Feedback, "طلب التقييم", options.GetTemplates(WhatsAppTemplate.Feedback)),
             new TemplateGroup(WhatsAppTemplate.ApprovalRequest, "عرض السعر بعد الفحص", options.GetTemplates(WhatsAppTemplate.ApprovalRequest)),
             new TemplateGroup(WhatsAppTemplate.AdditionalFault, "عطل إضافي (إعادة تسعير)", options.GetTemplates(WhatsAppTemplate.AdditionalFault)),
+            new TemplateGroup(WhatsAppTemplate.OrderFinished, "إنهاء الأمر", options.GetTemplates(WhatsAppTemplate.OrderFinished)),
         ];
         // The list is never empty, so the first group is always a valid initial selection.
         _selectedTemplateGroup = TemplateGroups[0];
