@@ -169,8 +169,9 @@ public class OrderService : IOrderService
     }
 
     /// <summary>
-    /// Soft delete: the order leaves the lists, its external parts go where the user chose, and
-    /// its tracking record is cancelled once the delete is saved.
+    /// Soft delete: the order leaves the lists with its payments, the stock parts it holds go back,
+    /// its standing commission is reversed, its external parts go where the user chose, and its
+    /// tracking record is cancelled once the delete is saved.
     /// </summary>
     public async Task DeleteAsync(
         int deviceId, string userName, ExternalPartsDisposition? externalParts = null,
@@ -181,7 +182,14 @@ public class OrderService : IOrderService
         {
             var order = await unitOfWork.Devices.GetByIdAsync(deviceId, cancellationToken)
                         ?? throw new BusinessRuleException("أمر الصيانة غير موجود");
+            await RestockAsync(unitOfWork, order, userName, cancellationToken);
             await DisposeExternalPartsAsync(unitOfWork, order, externalParts, userName, cancellationToken);
+            await ReverseCommissionAsync(unitOfWork, order, userName, cancellationToken);
+            foreach (var payment in await unitOfWork.Payments.FindTrackedAsync(p => p.DeviceId == order.Id, cancellationToken))
+            {
+                payment.IsDeleted = true;
+                payment.DeletedAt = DateTime.Now;
+            }
             order.DeletedBy = userName;
             unitOfWork.Devices.Remove(order);
             return order.TrackingId;
@@ -274,12 +282,13 @@ public class OrderService : IOrderService
 
     /// <summary>
     /// The technician earns the commission on the delivered order's net profit, once: an order
-    /// whose commission still stands (delivered again without a cancel) earns none.
+    /// whose commission still stands (delivered again without a cancel) earns none, nor does a
+    /// warranty claim.
     /// </summary>
     private static async Task AccrueCommissionAsync(
         IUnitOfWork unitOfWork, DeviceOrder order, string userName, CancellationToken cancellationToken)
     {
-        if (order.TechnicianId is not int technicianId) return;
+        if (order.TechnicianId is not int technicianId || order.IsWarrantyClaim) return;
         if ((await CommissionsOfAsync(unitOfWork, order.Id, cancellationToken)).Sum(t => t.BalanceEffect) > 0) return;
         var technician = await unitOfWork.Users.GetByIdAsync(technicianId, cancellationToken)
                          ?? throw new BusinessRuleException("الفني لم يعد موجوداً");

@@ -73,15 +73,29 @@ public class OrderTests
     }
 
     [Fact]
-    public async Task Delete_soft_deletes_the_order_and_adds_its_external_parts_to_stock()
+    public async Task Delete_restocks_hides_the_payments_reverses_the_commission_and_adds_external_parts_to_stock()
     {
         await using var services = await TestHost.StartAsync();
-        var order = await ReceiveAsync(services, Device("iPhone 13", 20000, new OrderLineInput(null, "شاشة أصلية", false, 2, 12000, 8000)));
+        var part = await AddPartAsync(services, quantity: 5);
+        var technician = await AddTechnicianAsync(services);
+        var orders = services.GetRequiredService<IOrderService>();
+        var order = await ReceiveAsync(services,
+            Device("iPhone 13", 20000, Part(part, 2), new OrderLineInput(null, "شاشة أصلية", false, 2, 12000, 8000)), 60000, technician);
+        await orders.UpdateStatusAsync(new StatusUpdateRequest
+        {
+            DeviceId = order.Id, NewStatus = DeviceStatus.Delivered, FinalTotal = 74000, TechnicianId = technician,
+            Payments = [new PaymentPart(14000, PaymentMethod.Cash)]
+        }, User);
+        Assert.NotEqual(0m, await BalanceAsync(services, technician));
 
-        await services.GetRequiredService<IOrderService>().DeleteAsync(order.Id, User, ExternalPartsDisposition.AddedToStock);
+        await orders.DeleteAsync(order.Id, User, ExternalPartsDisposition.AddedToStock);
 
+        Assert.Equal(0m, await BalanceAsync(services, technician));
+        Assert.Equal(0m, (await services.GetRequiredService<IShiftService>().GetOpenShiftAsync()).Totals.TotalReceived);
         await using var uow = services.UnitOfWork();
         Assert.Null(await uow.Devices.GetByIdAsync(order.Id));
+        Assert.Equal(0m, (await uow.Devices.GetDashboardStatsAsync()).TodayIncome);
+        Assert.Equal(5, (await uow.Inventory.GetByIdAsync(part))!.Quantity);
         var item = Assert.Single(await uow.Inventory.FindAsync(i => i.ItemName == "شاشة أصلية"));
         Assert.Equal((2, 8000m, 12000m), (item.Quantity, item.PurchasePrice, item.SellingPrice));
         Assert.Single(await uow.StockMovements.FindAsync(m => m.ItemId == item.Id && m.MovementType == MovementType.ReturnFromOrder));
@@ -169,7 +183,7 @@ public class OrderTests
     }
 
     [Fact]
-    public async Task Commission_is_accrued_once_for_an_order_delivered_twice()
+    public async Task Commission_is_accrued_once_for_an_order_delivered_twice_and_never_for_a_warranty_claim()
     {
         await using var services = await TestHost.StartAsync();
         var technician = await AddTechnicianAsync(services);
@@ -182,6 +196,15 @@ public class OrderTests
                 DeviceId = order.Id, NewStatus = status, FinalTotal = 20000, TechnicianId = technician
             }, User);
 
+        Assert.Equal(2000m, await BalanceAsync(services, technician));
+
+        var claim = Device("iPhone 13", 20000);
+        claim.Order.IsWarrantyClaim = true;
+        var claimOrder = await ReceiveAsync(services, claim, 20000, technician);
+        await orders.UpdateStatusAsync(new StatusUpdateRequest
+        {
+            DeviceId = claimOrder.Id, NewStatus = DeviceStatus.Delivered, FinalTotal = 20000, TechnicianId = technician
+        }, User);
         Assert.Equal(2000m, await BalanceAsync(services, technician));
     }
 
