@@ -175,7 +175,8 @@ public sealed class LanWebServer : IAsyncDisposable, IDisposable
         {
             await next(context);
         }
-        catch (BusinessRuleException ex)
+        // A refused rule, or an upload that DeviceImageCodec can't read as a picture.
+        catch (Exception ex) when (ex is BusinessRuleException or NotSupportedException)
         {
             await Results.Json(new { error = ex.Message }, statusCode: 400).ExecuteAsync(context);
         }

@@ -134,10 +134,14 @@ public class WebJobTests(LanSite site)
     }
 
     [Fact]
-    public async Task A_photo_is_stored_as_a_smaller_jpeg_and_served_back()
+    public async Task A_photo_is_stored_as_a_smaller_jpeg_and_served_back_and_a_file_that_is_no_picture_is_refused()
     {
         using var client = await LanSite.SignInAsync();
         var id = (await CreateOrderAsync(client)).GetProperty("orderId").GetInt32();
+        var text = new MultipartFormDataContent { { new ByteArrayContent("ليست صورة"u8.ToArray()), "files", "notes.txt" } };
+        var refused = await JsonAsync(await client.PostAsync($"/api/devices/{id}/images", text), HttpStatusCode.BadRequest);
+        Assert.Equal("الملف ليس صورة مدعومة", refused.GetProperty("error").GetString());
+
         using var png = new MemoryStream();
         using (var picture = new Image<Rgba32>(3200, 1600)) picture.SaveAsPng(png);
 
