@@ -136,12 +136,13 @@ public class DbInitializer
         "Id int IDENTITY(1,1) NOT NULL PRIMARY KEY, PurchaseOrderId int NOT NULL REFERENCES PurchaseOrders(Id) ON DELETE CASCADE, " +
         "ItemId int NOT NULL REFERENCES Store(id) ON DELETE CASCADE, Quantity int NOT NULL, UnitCost decimal(18,2) NOT NULL)",
 
-        // Device screen lock type; existing passwords are marked as codes.
-        "IF COL_LENGTH('devices', 'device_lock_type') IS NULL " +
-        "ALTER TABLE devices ADD device_lock_type nvarchar(20) NOT NULL CONSTRAINT DF_devices_device_lock_type DEFAULT N'بدون'",
-
-        "UPDATE devices SET device_lock_type = N'رمز' WHERE device_lock_type = N'بدون' " +
-        "AND device_password IS NOT NULL AND LTRIM(device_password) <> N''",
+        // Device screen lock type; when the column is added, existing passwords are marked as codes,
+        // all but the pattern-like ones, which the lock-type repair below marks as patterns.
+        "IF COL_LENGTH('devices', 'device_lock_type') IS NULL BEGIN " +
+        "ALTER TABLE devices ADD device_lock_type nvarchar(20) NOT NULL CONSTRAINT DF_devices_device_lock_type DEFAULT N'بدون'; " +
+        "EXEC('UPDATE devices SET device_lock_type = N''رمز'' WHERE device_lock_type = N''بدون'' " +
+        "AND device_password IS NOT NULL AND LTRIM(device_password) <> N'''' AND NOT (LTRIM(RTRIM(device_password)) " +
+        "LIKE N''[1-9]-[1-9]%'' AND LTRIM(RTRIM(device_password)) NOT LIKE N''%[^1-9-]%'')'); END",
 
         // Staff management: deactivation flag and privilege booleans.
         "IF COL_LENGTH('use1', 'IsActive') IS NULL " +

@@ -63,8 +63,12 @@ internal static class AuditTrail
     /// <summary>
     /// Builds rows for every change in the tracker. Call before <c>SaveChanges</c> so the
     /// entries save in the same transaction as the change they describe.
+    ///
+    /// <para>A key that the database generates is still a placeholder here; the entries of such new
+    /// records are added to <paramref name="newKeys"/>, and <see cref="SetSavedKeys"/> gives them
+    /// the real key once the save has run.</para>
     /// </summary>
-    public static List<AuditLog> Collect(ChangeTracker changeTracker, string? userName)
+    public static List<AuditLog> Collect(ChangeTracker changeTracker, string? userName, List<(AuditLog Log, EntityEntry Entry)> newKeys)
     {
         var logs = new List<AuditLog>();
         string user = string.IsNullOrWhiteSpace(userName) ? SystemUser : userName;
@@ -126,19 +130,36 @@ internal static class AuditTrail
                 continue;
             }
 
-            logs.Add(new AuditLog
+            var log = new AuditLog
             {
                 UserName = user,
                 Action = action,
                 EntityName = EntityLabels.GetValueOrDefault(entry.Metadata.ClrType, entry.Metadata.ClrType.Name),
-                EntityKey = string.Join(",", entry.Metadata.FindPrimaryKey()?.Properties
-                    .Select(p => entry.Property(p.Name).CurrentValue) ?? Array.Empty<object?>()),
+                EntityKey = KeyOf(entry),
                 Changes = Truncate(changes),
-            });
+            };
+            logs.Add(log);
+            if (entry.Properties.Any(p => p.IsTemporary))
+            {
+                newKeys.Add((log, entry));
+            }
         }
 
         return logs;
     }
+
+    /// <summary>Writes the keys the database generated on save into the entries of the new records.</summary>
+    public static void SetSavedKeys(List<(AuditLog Log, EntityEntry Entry)> newKeys)
+    {
+        foreach (var (log, entry) in newKeys)
+        {
+            log.EntityKey = KeyOf(entry);
+        }
+    }
+
+    private static string KeyOf(EntityEntry entry) =>
+        string.Join(",", entry.Metadata.FindPrimaryKey()?.Properties
+            .Select(p => entry.Property(p.Name).CurrentValue) ?? Array.Empty<object?>());
 
     /// <summary>Longest change text stored; longer text is cut and ends with an ellipsis.</summary>
     private const int MaxChangesLength = 2000;

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Dralarix.Core.Entities;
 using Dralarix.Core.Enums;
@@ -34,18 +35,34 @@ public class AppDbContext : DbContext
     public DbSet<DevicePayment> Payments => Set<DevicePayment>();
 
     /// <summary>
-    /// The log rows join the change they describe, so both are saved in one transaction.
+    /// The log rows join the change they describe, so both are saved in one transaction. The rows of
+    /// new records get the keys the database generated in a second save right after (in the same
+    /// transaction when one is open).
     /// </summary>
     public override int SaveChanges(bool acceptAllChangesOnSuccess)
     {
-        AuditLogs.AddRange(AuditTrail.Collect(ChangeTracker, _session?.UserName));
-        return base.SaveChanges(acceptAllChangesOnSuccess);
+        var newKeys = new List<(AuditLog Log, EntityEntry Entry)>();
+        AuditLogs.AddRange(AuditTrail.Collect(ChangeTracker, _session?.UserName, newKeys));
+        int saved = base.SaveChanges(acceptAllChangesOnSuccess);
+        if (acceptAllChangesOnSuccess && newKeys.Count > 0)
+        {
+            AuditTrail.SetSavedKeys(newKeys);
+            base.SaveChanges(acceptAllChangesOnSuccess);
+        }
+        return saved;
     }
 
-    public override Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
+    public override async Task<int> SaveChangesAsync(bool acceptAllChangesOnSuccess, CancellationToken cancellationToken = default)
     {
-        AuditLogs.AddRange(AuditTrail.Collect(ChangeTracker, _session?.UserName));
-        return base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+        var newKeys = new List<(AuditLog Log, EntityEntry Entry)>();
+        AuditLogs.AddRange(AuditTrail.Collect(ChangeTracker, _session?.UserName, newKeys));
+        int saved = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+        if (acceptAllChangesOnSuccess && newKeys.Count > 0)
+        {
+            AuditTrail.SetSavedKeys(newKeys);
+            await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
+        }
+        return saved;
     }
 
     protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)

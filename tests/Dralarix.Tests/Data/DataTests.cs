@@ -140,8 +140,8 @@ public class DataRuleTests
         Assert.Null(await read.Devices.GetByIdAsync(1));
         Assert.Empty(await read.Devices.SearchAsync(new DeviceFilter()));
         Assert.Equal(2, await read.Devices.GetNextIdAsync());
-        var entry = (await services.GetRequiredService<ILogService>().GetRecentAsync(1))[0];
-        Assert.Equal((AuditAction.Deleted, "أمر صيانة", "1"), (entry.Action, entry.EntityName, entry.EntityKey));
+        var entries = (await services.GetRequiredService<ILogService>().GetRecentAsync(10)).Where(e => e.EntityName == "أمر صيانة");
+        Assert.Equal([(AuditAction.Deleted, "1"), (AuditAction.Created, "1")], entries.Select(e => (e.Action, e.EntityKey)));
     }
 
     [Theory]
