@@ -320,7 +320,7 @@ internal static partial class OrdersApi
                 Status = DeviceStatus.AwaitingApproval,
                 TechnicalNotes = string.Join("\n", new[]
                 {
-                    (request.TechnicalNotes ?? order.TechnicalNotes ?? string.Empty).Trim(),
+                    ((string.IsNullOrWhiteSpace(request.TechnicalNotes) ? order.TechnicalNotes : request.TechnicalNotes) ?? string.Empty).Trim(),
                     "عطل إضافي: " + additionalFault
                 }.Where(t => t.Length > 0))
             };

@@ -126,8 +126,14 @@ public class WebJobTests(LanSite site)
         var order = (await JsonAsync(await client.GetAsync($"/api/orders/{id}"))).GetProperty("order");
         Assert.Equal("علي حسن", order.GetProperty("customerName").GetString());
 
-        var moved = await JsonAsync(await client.PostAsJsonAsync($"/api/orders/{id}/status", new { status = (int)DeviceStatus.InProgress }));
+        var moved = await JsonAsync(await client.PostAsJsonAsync($"/api/orders/{id}/status", new { status = (int)DeviceStatus.InProgress, technicalNotes = "الشاشة تالفة" }));
         Assert.Equal((int)DeviceStatus.InProgress, moved.GetProperty("status").GetInt32());
+        // An additional fault sent with an empty notes field is added under the notes already there.
+        var fault = await JsonAsync(await client.PostAsJsonAsync($"/api/orders/{id}/status",
+            new { status = (int)DeviceStatus.InProgress, technicalNotes = "", additionalFault = "البطارية منتفخة" }));
+        Assert.Equal((int)DeviceStatus.AwaitingApproval, fault.GetProperty("status").GetInt32());
+        order = (await JsonAsync(await client.GetAsync($"/api/orders/{id}"))).GetProperty("order");
+        Assert.Equal("الشاشة تالفة\nعطل إضافي: البطارية منتفخة", order.GetProperty("technicalNotes").GetString());
         var refused = await JsonAsync(await client.PostAsJsonAsync($"/api/orders/{id}/status", new { status = (int)DeviceStatus.Delivered }),
             HttpStatusCode.BadRequest);
         Assert.Contains("المركز", refused.GetProperty("error").GetString());
