@@ -232,8 +232,12 @@ public class PurchasingService : IPurchasingService
         await using var unitOfWork = _unitOfWorkFactory();
         var order = await unitOfWork.PurchaseOrders.GetByIdAsync(purchaseOrderId, cancellationToken)
             ?? throw new BusinessRuleException("طلب الشراء لم يعد موجوداً");
-        // No check of the current status is made here, so any status, including Closed, can be
-        // set on any order.
+        // Only receiving closes an order, and a received order keeps its status, so its stock and
+        // supplier invoice are never entered twice.
+        if (order.Status == PurchaseOrderStatus.Closed)
+            throw new BusinessRuleException("هذا الطلب مستلم ومغلق مسبقاً");
+        if (status == PurchaseOrderStatus.Closed)
+            throw new BusinessRuleException("يُغلق طلب الشراء باستلامه فقط");
         order.Status = status;
         await unitOfWork.CommitAsync(cancellationToken);
     }
@@ -247,7 +251,11 @@ public class PurchasingService : IPurchasingService
         await using var unitOfWork = _unitOfWorkFactory();
         var line = await unitOfWork.PurchaseOrderLines.GetByIdAsync(lineId, cancellationToken)
             ?? throw new BusinessRuleException("بند طلب الشراء لم يعد موجوداً");
-        // Only the quantity is checked; the line is changed whatever the status of its order.
+        // A received order's lines record what entered stock and the invoice, so they stay as
+        // received.
+        var order = await unitOfWork.PurchaseOrders.GetByIdAsync(line.PurchaseOrderId, cancellationToken);
+        if (order?.Status == PurchaseOrderStatus.Closed)
+            throw new BusinessRuleException("هذا الطلب مستلم ومغلق مسبقاً");
         line.Quantity = quantity;
         await unitOfWork.CommitAsync(cancellationToken);
     }

@@ -174,7 +174,7 @@ public class StockTests
     }
 
     [Fact]
-    public async Task Purchasing_drafts_an_item_once_and_refuses_a_second_receipt_an_overpayment_and_deleting_a_sent_order()
+    public async Task Purchasing_drafts_an_item_once_and_refuses_a_second_receipt_an_overpayment_deleting_a_sent_order_and_closing_or_reopening_without_a_receipt()
     {
         await using var services = await TestHost.OpenShopAsync();
         var purchasing = services.GetRequiredService<IPurchasingService>();
@@ -188,7 +188,9 @@ public class StockTests
         await Assert.ThrowsAsync<BusinessRuleException>(() => purchasing.ReceiveOrderAsync(new(order.Id, [lines[0] with { Quantity = 0 }], 0, 0, null, null), "admin"));
         await purchasing.SetStatusAsync(order.Id, PurchaseOrderStatus.Ordered);
         await Assert.ThrowsAsync<BusinessRuleException>(() => purchasing.DeleteDraftAsync(order.Id));
+        await Assert.ThrowsAsync<BusinessRuleException>(() => purchasing.SetStatusAsync(order.Id, PurchaseOrderStatus.Closed));
         await purchasing.ReceiveOrderAsync(new(order.Id, lines, 0, 0, null, null), "admin");
+        await Assert.ThrowsAsync<BusinessRuleException>(() => purchasing.SetStatusAsync(order.Id, PurchaseOrderStatus.Ordered));
         await Assert.ThrowsAsync<BusinessRuleException>(() => purchasing.ReceiveOrderAsync(new(order.Id, lines, 0, 0, null, null), "admin"));
     }
 
