@@ -85,13 +85,17 @@ public class CloudTrackingService : ICloudTrackingService
         {
             await using var unitOfWork = _unitOfWorkFactory();
             var createdSince = DateTime.Now - CreateWindow;
-            var orders = (await unitOfWork.Devices.GetUnsyncedAsync(createdSince, BatchSize, cancellationToken))
+            // Requested devices are looked for among all pending orders, not only the newest batch.
+            var orders = (await unitOfWork.Devices.GetUnsyncedAsync(createdSince, deviceIds is null ? BatchSize : int.MaxValue, cancellationToken))
                 .Where(d => deviceIds is null || deviceIds.Contains(d.Id))
                 .ToList();
 
             foreach (var order in orders)
             {
                 var outcome = await SyncOrderAsync(order, createdSince, cancellationToken);
+                // A tracking id just created is kept even when the status update after it fails,
+                // so the next pass updates that record instead of creating another.
+                await unitOfWork.CommitAsync(cancellationToken);
                 if (outcome == SyncOutcome.Unreachable)
                 {
                     break; // remote is down — leave the flag untouched and retry later

@@ -1,7 +1,9 @@
+using System.Net;
 using Dralarix.Core.Entities;
 using Dralarix.Core.Enums;
 using Dralarix.Core.Interfaces;
 using Dralarix.Services.Background;
+using Dralarix.Services.Tracking;
 using Microsoft.Extensions.DependencyInjection;
 using TrackingServer = CloudServer.StandIn.CloudServer;
 
@@ -109,6 +111,46 @@ public class CloudTrackingTests : IDisposable
         await disabled.GetRequiredService<CloudSyncWorker>().RunOnceAsync();
         Assert.False((await LoadAsync(disabled, id)).IsCloudSynced);
         Assert.Equal(0, _server.TrackedOrderCount);
+    }
+
+    [Fact]
+    public async Task A_requested_order_behind_a_full_batch_of_newer_pending_orders_is_synced_and_gets_its_tracking_id()
+    {
+        await using var services = await StartAsync(_server.TrackingApiUrl, ApiKey, Secret);
+        int id = await SaveOrderAsync(services);
+        for (int i = 0; i < 50; i++) await SaveOrderAsync(services);
+
+        var trackingIds = await services.GetRequiredService<ICloudTrackingService>().SyncDevicesAsync([id]);
+
+        var order = await LoadAsync(services, id);
+        Assert.Equal([(id, order.TrackingId!)], trackingIds.Select(t => (t.Key, t.Value)));
+        Assert.True(order.IsCloudSynced);
+    }
+
+    [Fact]
+    public async Task A_record_created_before_its_status_update_failed_is_updated_on_the_next_pass_not_created_again()
+    {
+        await using var services = await StartAsync(_server.TrackingApiUrl, ApiKey, Secret);
+        int id = await SaveOrderAsync(services);
+        await ChangeAsync(services, id, o => o.Status = DeviceStatus.Repaired);
+        var statusDown = new CloudTrackingService(new HttpClient(new StatusUpdateDown()),
+            services.GetRequiredService<ISettingsService>(), services.GetRequiredService<Func<IUnitOfWork>>());
+
+        Assert.Equal(0, await statusDown.SyncPendingAsync());
+        await services.GetRequiredService<CloudSyncWorker>().RunOnceAsync();
+
+        var order = await LoadAsync(services, id);
+        Assert.Equal((1, true), (_server.TrackedOrderCount, order.IsCloudSynced));
+        Assert.Equal(DeviceStatus.Repaired.ToLabel(), _server.TrackedOrder(order.TrackingId!)!["status"]);
+    }
+
+    /// <summary>The tracking API as reached while its status updates fail with a server error.</summary>
+    private sealed class StatusUpdateDown() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            request.RequestUri!.Query.Contains("action=update_status")
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable))
+                : base.SendAsync(request, cancellationToken);
     }
 
     private static async Task<ServiceProvider> StartAsync(string apiUrl, string apiKey, string secretKey)
