@@ -172,7 +172,7 @@ public class StickerPrintService : IDeviceStickerPrintService
             Source = barcode,
             Height = 5.5 * PrintHelper.DipPerMillimetre,
             Stretch = Stretch.Fill,
-            Margin = new Thickness(4, PaddingMm, 4, 0),
+            Margin = new Thickness(4, PaddingMm * PrintHelper.DipPerMillimetre, 4, 0),
             // الباركود يُعرض من اليسار إلى اليمين دائماً.
             FlowDirection = FlowDirection.LeftToRight
         });

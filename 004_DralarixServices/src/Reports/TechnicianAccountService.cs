@@ -78,7 +78,7 @@ public class TechnicianAccountService : ITechnicianAccountService
     {
         // The permission is checked before any database work or validation.
         _session.Demand(u => u.CanViewFinancials, "تسديد عمولات الفنيين");
-        if (amount <= 0) throw new BusinessRuleException("أدخل مبلغاً أكبر من صفر");
+        if (Math.Round(amount, 0) <= 0) throw new BusinessRuleException("أدخل مبلغاً أكبر من صفر");
         await using var unitOfWork = _unitOfWorkFactory();
         if (await unitOfWork.Users.GetByIdAsync(technicianId, cancellationToken) is null)
             throw new BusinessRuleException("الفني لم يعد موجوداً");

@@ -77,9 +77,9 @@ public class UserService : IUserService
             entity = await unitOfWork.Users.GetByIdAsync(user.Id, cancellationToken)
                      ?? throw new BusinessRuleException("المستخدم لم يعد موجوداً");
 
-            // Counts every admin, active or not. Demoting is blocked when this is the only admin
-            // row, even if other inactive admins would remain.
-            if (entity.IsAdmin && !user.IsAdmin && await IsLastAdminAsync(unitOfWork, cancellationToken))
+            // Counts active admins only, so demoting the last one who can sign in is blocked even
+            // if inactive admins would remain.
+            if (entity.IsAdmin && entity.IsActive && !user.IsAdmin && await IsLastAdminAsync(unitOfWork, cancellationToken))
                 throw new BusinessRuleException("لا يمكن سحب صلاحية المدير من آخر مدير للنظام");
         }
 
@@ -113,7 +113,7 @@ public class UserService : IUserService
         var user = await unitOfWork.Users.GetByIdAsync(userId, cancellationToken)
                    ?? throw new BusinessRuleException("المستخدم لم يعد موجوداً");
 
-        // Unlike IsLastAdminAsync, this counts only active admins, so at least one admin can still
+        // Like IsLastAdminAsync, this counts only active admins, so at least one admin can still
         // sign in after deactivation.
         if (!isActive && user.IsAdmin &&
             await unitOfWork.Users.CountAsync(u => u.IsAdmin && u.IsActive, cancellationToken) <= 1)
@@ -156,7 +156,7 @@ public class UserService : IUserService
         var user = await unitOfWork.Users.GetByIdAsync(userId, cancellationToken)
                    ?? throw new BusinessRuleException("المستخدم لم يعد موجوداً");
 
-        if (user.IsAdmin && await IsLastAdminAsync(unitOfWork, cancellationToken))
+        if (user.IsAdmin && user.IsActive && await IsLastAdminAsync(unitOfWork, cancellationToken))
             throw new BusinessRuleException("لا يمكن حذف آخر مدير للنظام");
 
         unitOfWork.Users.Remove(user);
@@ -164,9 +164,9 @@ public class UserService : IUserService
     }
 
     /// <summary>
-    /// True when zero or one admin exists. Callers invoke it only when the target is an admin, so
-    /// one means the target is the last.
+    /// True when zero or one active admin exists. Callers invoke it only when the target is an
+    /// active admin, so one means the target is the last who can sign in.
     /// </summary>
     private static async Task<bool> IsLastAdminAsync(IUnitOfWork unitOfWork, CancellationToken cancellationToken)
-        => await unitOfWork.Users.CountAsync(u => u.IsAdmin, cancellationToken) <= 1;
+        => await unitOfWork.Users.CountAsync(u => u.IsAdmin && u.IsActive, cancellationToken) <= 1;
 }
