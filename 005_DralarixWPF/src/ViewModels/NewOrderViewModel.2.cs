@@ -1019,6 +1019,8 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
     [RelayCommand]
     private void Clear()
     {
+        // A warranty claim belongs to the customer being cleared, so it goes too.
+        WarrantyOf = null;
         ClearDeviceForm();
         Cart.Clear();
         SelectedPlatformOption = PlatformOptions[0];
