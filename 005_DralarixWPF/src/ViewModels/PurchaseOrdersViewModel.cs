@@ -114,11 +114,20 @@ namespace Dralarix.WPF.ViewModels
         public bool CanEditQuantities => IsOpen;
 
         [RelayCommand]
-        private Task LoadAsync() => ReloadAsync(SelectedOrder?.Id);
+        private async Task LoadAsync()
+        {
+            // Pending quantity edits are saved first, so the reloaded rows do not show the old
+            // quantities.
+            await FlushPendingSavesAsync();
+            await ReloadAsync(SelectedOrder?.Id);
+        }
 
         [RelayCommand(CanExecute = nameof(IsOpen))]
         private Task SendToSupplierAsync() => RunAsync(async () =>
         {
+            // Pending quantity edits are saved before the status changes and the reload, so the
+            // reloaded rows show the quantities sent.
+            await FlushPendingSavesAsync();
             var order = SelectedOrder!;
             // Checks the loaded rows, not the server, so an order shown with no lines cannot be
             // sent.

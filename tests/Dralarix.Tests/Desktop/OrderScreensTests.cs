@@ -25,4 +25,25 @@ public class OrderScreensTests
 
         Assert.False(intake.IsWarrantyClaim);
     }
+
+    [Fact]
+    public async Task Sending_a_purchase_order_right_after_editing_a_quantity_keeps_the_new_quantity()
+    {
+        await using var services = await TestHost.OpenShopAsync();
+        await using (var uow = services.UnitOfWork())
+        {
+            await uow.Inventory.AddAsync(new InventoryItem { ItemCode = "شاشة", ItemName = "شاشة", Quantity = 0, MinQuantity = 1 });
+            await uow.CommitAsync();
+        }
+        var purchasing = services.GetRequiredService<IPurchasingService>();
+        await purchasing.DraftForLowStockAsync("admin");
+        var screen = new PurchaseOrdersViewModel(purchasing, null!, new SnackbarService(),
+            services.GetRequiredService<IUserSession>(), null!, services.GetRequiredService<ISettingsService>());
+        await screen.LoadCommand.ExecuteAsync(null);
+
+        screen.Lines.Single().Quantity = 7;
+        await screen.SendToSupplierCommand.ExecuteAsync(null);
+
+        Assert.Equal((PurchaseOrderStatus.Ordered, 7), (screen.SelectedOrder!.Status, screen.Lines.Single().Quantity));
+    }
 }
