@@ -95,7 +95,8 @@ namespace Dralarix.WPF.ViewModels
         {
             // Id = EditId, so zero means a new supplier and any other value updates the existing
             // card. The saved entity's Id is used for reselection so a new record becomes the
-            // selected one.
+            // selected one; it is also kept as EditId, so a new record hidden by the search text
+            // is updated, not added again, by the next save.
             var saved = await _suppliers.SaveSupplierAsync(new Supplier
             {
                 Id = EditId,
@@ -104,6 +105,7 @@ namespace Dralarix.WPF.ViewModels
                 Address = Address,
                 Notes = SupplierNotes
             });
+            EditId = saved.Id;
 
             _snackbar.Show($"تم حفظ المورد ({saved.SupplierName})");
             await ReloadAsync(saved.Id);

@@ -46,4 +46,22 @@ public class OrderScreensTests
 
         Assert.Equal((PurchaseOrderStatus.Ordered, 7), (screen.SelectedOrder!.Status, screen.Lines.Single().Quantity));
     }
+
+    [Fact]
+    public async Task A_new_supplier_hidden_by_the_search_is_updated_by_the_next_save()
+    {
+        await using var services = await TestHost.OpenShopAsync();
+        var screen = new SuppliersViewModel(services.GetRequiredService<Func<IUnitOfWork>>(),
+            services.GetRequiredService<ISupplierService>(), null!, new SnackbarService());
+        await screen.LoadCommand.ExecuteAsync(null);
+        screen.SearchText = "قطع";
+
+        screen.SupplierName = "مورد الشاشات";
+        await screen.SaveCommand.ExecuteAsync(null);
+        screen.Phone = "07701234567";
+        await screen.SaveCommand.ExecuteAsync(null);
+
+        await using var uow = services.UnitOfWork();
+        Assert.Equal("07701234567", Assert.Single(await uow.Suppliers.GetAllAsync()).Phone);
+    }
 }
