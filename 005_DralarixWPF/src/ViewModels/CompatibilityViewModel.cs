@@ -78,6 +78,8 @@ namespace Dralarix.WPF.ViewModels
             if (category is null) return;
             SelectedCategory = category;
             SelectedPart = null;
+            // Searching waits until a part of the new category is chosen.
+            IsSpecificSearchEnabled = false;
             Parts.Clear();
             // The previous part's search is cleared before loading, so results never show against
             // a category they do not belong to.

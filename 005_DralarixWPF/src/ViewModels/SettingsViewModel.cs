@@ -359,6 +359,14 @@ public partial class SettingsViewModel : ObservableObject, IHotkeySave
 
         try
         {
+            // LoadPreview returns null for a file that cannot be decoded. The pick is checked
+            // before anything in Assets is overwritten or deleted, so an unreadable image leaves
+            // the saved logo in place and is never saved.
+            if (LoadPreview(source) == null)
+            {
+                _snackbar.Show("تعذر قراءة الصورة المختارة؛ اختر ملف PNG أو JPG صالحاً");
+                return;
+            }
             Directory.CreateDirectory(LogoDirectory);
             var extension = Path.GetExtension(source).ToLowerInvariant();
             var target = Path.Combine(
@@ -380,15 +388,6 @@ public partial class SettingsViewModel : ObservableObject, IHotkeySave
             // new contents.
             ShopLogoPath = string.Empty; // يطلق إشعاراً عاماً حتى عند إعادة اختيار نفس الاسم
             ShopLogoPath = target;
-
-            // LoadPreview returns null for a file that cannot be decoded. The path is then cleared
-            // so an unreadable logo is never saved.
-            if (LogoPreview == null)
-            {
-                ShopLogoPath = string.Empty;
-                _snackbar.Show("تعذر قراءة الصورة المختارة؛ اختر ملف PNG أو JPG صالحاً");
-                return;
-            }
             _snackbar.Show("تم نسخ الشعار؛ اضغط «حفظ الإعدادات» لاعتماده في الفواتير");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
