@@ -127,9 +127,10 @@ public partial class TechnicianAccountsViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanPay))]
     private async Task PayAsync()
     {
-        // Prefers the statement's technician, whose balance is the one being shown; the
-        // null-forgiving fallback relies on CanPay requiring a selection.
-        var technician = Statement?.Technician ?? SelectedTechnician!;
+        // Prefers the statement's technician, whose balance is the one being shown, while that
+        // statement is the selected technician's (it is not while another one loads or after its
+        // load failed); the null-forgiving fallback relies on CanPay requiring a selection.
+        var technician = Statement?.Technician.Id == SelectedTechnician!.Id ? Statement.Technician : SelectedTechnician!;
         if (!_dialogs.ShowTechnicianPayment(technician))
         {
             return;
