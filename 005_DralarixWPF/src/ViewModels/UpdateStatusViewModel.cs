@@ -351,6 +351,7 @@ public partial class UpdateStatusViewModel : ObservableObject
         // This dialog instance can be reused, so per-order state is reset before the new order is
         // loaded.
         AddedLines.Clear();
+        Images.Clear();
         IsWarrantyClaim = order.IsWarrantyClaim;
         _order = order;
         _partsCost = order.PartsCost;
