@@ -12,6 +12,7 @@ public partial class TechnicianAccountsViewModel : ObservableObject
     private readonly ITechnicianAccountService _accounts;
     private readonly IDialogService _dialogs;
     private readonly ISnackbarService _snackbar;
+    private int _statementLoads;
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(PayCommand))]
@@ -142,6 +143,7 @@ public partial class TechnicianAccountsViewModel : ObservableObject
     private async Task LoadStatementAsync()
     {
         var technician = SelectedTechnician;
+        var load = ++_statementLoads;
         // Without a technician or both dates there is nothing to show, so the statement and both
         // lists are cleared instead of left stale.
         if (technician is null || !FromDate.HasValue || !ToDate.HasValue)
@@ -155,9 +157,9 @@ public partial class TechnicianAccountsViewModel : ObservableObject
         try
         {
             var statement = await _accounts.GetStatementAsync(technician.Id, FromDate.Value, ToDate.Value);
-            // The selection may have changed while awaiting; a late result for an earlier
-            // technician is dropped so it cannot overwrite the newer one.
-            if (SelectedTechnician?.Id != technician.Id)
+            // The technician or the period may have changed while awaiting; a late result of an
+            // earlier load is dropped so it cannot overwrite the newer one.
+            if (load != _statementLoads)
             {
                 return;
             }

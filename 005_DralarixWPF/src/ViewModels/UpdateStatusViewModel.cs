@@ -352,6 +352,7 @@ public partial class UpdateStatusViewModel : ObservableObject
         // loaded.
         AddedLines.Clear();
         Images.Clear();
+        Technicians.Clear();
         IsWarrantyClaim = order.IsWarrantyClaim;
         _order = order;
         _partsCost = order.PartsCost;
