@@ -1,10 +1,10 @@
 namespace Dralarix.Core.Entities;
 
+/// <summary>
+/// Lookup for device categories; orders point here through DeviceTypeId.
+/// </summary>
 public class DeviceType
 {
-    /// <summary>
-    /// Lookup for device categories; orders point here through DeviceTypeId.
-    /// </summary>
     public int Id { get; set; }
     public string Name { get; set; } = string.Empty;
 

@@ -2,12 +2,12 @@ using Dralarix.Core.Enums;
 
 namespace Dralarix.Core.Entities;
 
+/// <summary>
+/// Catalogue service with its own Cost and Price, separate from inventory items of type
+/// Service.
+/// </summary>
 public class ServiceItem
 {
-    /// <summary>
-    /// Catalogue service with its own Cost and Price, separate from inventory items of type
-    /// Service.
-    /// </summary>
     public int Id { get; set; }
     public string ServiceName { get; set; } = string.Empty;
     public decimal Cost { get; set; }

@@ -2,10 +2,10 @@ namespace Dralarix.Core.Enums;
 
 public enum DeviceLockType
 {
-    None = 0,
-    Password = 1,
     /// <summary>
     /// None alongside a value makes DeviceOrder infer the type from that value.
     /// </summary>
+    None = 0,
+    Password = 1,
     Pattern = 2
 }

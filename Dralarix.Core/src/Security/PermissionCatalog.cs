@@ -14,11 +14,6 @@ public static class PermissionCatalog
     public const string Maintenance   = "الصيانة";
     public const string Inventory     = "المخزن";
     public const string Finance       = "المالية والإدارة";
-    /// <summary>
-    /// ByKey is built from Groups during static initialisation, so Groups must stay declared above
-    /// it. Otherwise Groups is still null when ByKey is built and the class fails to load. Two
-    /// definitions sharing a key make ToDictionary throw at load time too.
-    /// </summary>
     public const string Communication = "التواصل";
 
     /// <summary>جميع الصلاحيات مسطّحة.</summary>
@@ -133,6 +128,11 @@ public static class PermissionCatalog
     ];
 
     // فهرس المفاتيح. ordinal على التحديد: "CanX" نصّ لاتيني ثابت في كل الثقافات.
+    /// <summary>
+    /// ByKey is built from Groups during static initialisation, so Groups must stay declared above
+    /// it. Otherwise Groups is still null when ByKey is built and the class fails to load. Two
+    /// definitions sharing a key make ToDictionary throw at load time too.
+    /// </summary>
     private static readonly Dictionary<string, PermissionDefinition> ByKey =
         Groups.SelectMany(g => g.Permissions)
               .ToDictionary(p => p.Key, StringComparer.Ordinal);
