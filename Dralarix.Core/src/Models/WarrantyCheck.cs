@@ -38,7 +38,7 @@ public record WarrantyCheck(
         {
             var days = WarrantyPeriod.ToDays(l.WarrantyText);
             return new WarrantyCheckLine(l.Description, l.Quantity, l.WarrantyText, days,
-                days is { } dd && elapsed is { } ee ? ee <= dd : null);
+                days is { } lineDays && elapsed is { } elapsedDays ? elapsedDays <= lineDays : null);
         }).ToList();
         // Coverage is the longest of the per-line periods and the order's own warranty days;
         // unparsed lines count as 0. For example, lines of 365 and none with an order of 30 give
