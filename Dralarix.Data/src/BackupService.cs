@@ -7,7 +7,7 @@ using Dralarix.Data.Context;
 namespace Dralarix.Data;
 
 /// <summary>
-/// نسخ احتياطي واستعادة عبر Transact-SQL — النسخة 2.0.
+/// نسخ احتياطي واستعادة عبر Transact-SQL.
 /// تعمل على قاعدة master مع تفريغ مجمع الاتصالات لإنهاء الاتصالات العالقة قبل الاستعادة.
 /// </summary>
 public class BackupService : IBackupService

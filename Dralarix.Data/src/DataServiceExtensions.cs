@@ -7,7 +7,7 @@ using Dralarix.Data.Repositories;
 namespace Dralarix.Data;
 
 /// <summary>
-/// تسجيل خدمات البيانات. النسخة 2.0: SQL Server/EF Core، وحدة عمل ومستودع أجهزة
+/// تسجيل خدمات البيانات: SQL Server/EF Core، وحدة عمل ومستودع أجهزة
 /// عابران مع DbContext جديد من DbContextFactory لكل طلب.
 /// </summary>
 public static class DataServiceExtensions
