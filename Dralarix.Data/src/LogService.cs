@@ -29,7 +29,7 @@ public class LogService : ILogService
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         context.AuditLogs.Add(new AuditLog
         {
-            UserName = string.IsNullOrWhiteSpace(_session.UserName) ? "النظام" : _session.UserName,
+            UserName = string.IsNullOrWhiteSpace(_session.UserName) ? AuditTrail.SystemUser : _session.UserName,
             Action = AuditAction.Event,
             EntityName = subject,
             Changes = AuditTrail.Truncate(details)

@@ -18,8 +18,7 @@ public class AppDbContextFactory : IDesignTimeDbContextFactory<AppDbContext>
     public AppDbContext CreateDbContext(string[] args)
     {
         string connectionString = Environment.GetEnvironmentVariable("DRALARIX_CONNECTION")
-            ?? "Server=localhost;Database=DralarixDB;Integrated Security=True;TrustServerCertificate=True;" +
-               "MultipleActiveResultSets=True;";
+            ?? DataServiceExtensions.DefaultConnectionString;
 
         // Only the SQL Server provider is configured, so migrations generated through this factory
         // target SQL Server.
