@@ -22,7 +22,7 @@ public static class DataServiceExtensions
         // A blank or whitespace connection string falls back to the local default database.
         services.AddDbContextFactory<AppDbContext>(options =>
             options.UseSqlServer(
-                string.IsNullOrWhiteSpace(connectionString) ? DefaultConnectionString : connectionString!,
+                string.IsNullOrWhiteSpace(connectionString) ? DefaultConnectionString : connectionString,
                 sql => sql.EnableRetryOnFailure()));
 
         // Each resolution gets its own new context, so two unit-of-work instances never share

@@ -35,8 +35,7 @@ public class DeviceRepository : GenericRepository<DeviceOrder>, IDeviceRepositor
             .Include(d => d.DeviceType)
             .Include(d => d.Technician)
             .Include(d => d.Lines)
-            .AsSplitQuery()
-            .AsQueryable();
+            .AsSplitQuery();
 
         if (filter.Status.HasValue)
         {
@@ -383,7 +382,7 @@ public class DeviceRepository : GenericRepository<DeviceOrder>, IDeviceRepositor
 
         // A status with no rows is absent from counts and sums to 0. Sum also copes if a status
         // appeared twice.
-        var count = (Dralarix.Core.Enums.DeviceStatus s) => counts.Where(c => c.Status == s).Sum(c => c.Count);
+        var count = (DeviceStatus s) => counts.Where(c => c.Status == s).Sum(c => c.Count);
 
         // DateTime.Today is local midnight, so "today" follows the machine's clock and time zone.
         // The upper bound is exclusive.
@@ -396,11 +395,11 @@ public class DeviceRepository : GenericRepository<DeviceOrder>, IDeviceRepositor
 
         return new DashboardStats(
             TotalDevices: counts.Sum(c => c.Count),
-            InspectionCount: count(Dralarix.Core.Enums.DeviceStatus.Inspection),
-            InProgressCount: count(Dralarix.Core.Enums.DeviceStatus.InProgress),
-            RepairedCount: count(Dralarix.Core.Enums.DeviceStatus.Repaired),
-            CancelledCount: count(Dralarix.Core.Enums.DeviceStatus.Cancelled),
-            DeliveredCount: count(Dralarix.Core.Enums.DeviceStatus.Delivered),
+            InspectionCount: count(DeviceStatus.Inspection),
+            InProgressCount: count(DeviceStatus.InProgress),
+            RepairedCount: count(DeviceStatus.Repaired),
+            CancelledCount: count(DeviceStatus.Cancelled),
+            DeliveredCount: count(DeviceStatus.Delivered),
             TodayIncome: paidToday);
     }
 }
