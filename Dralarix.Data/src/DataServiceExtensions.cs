@@ -7,7 +7,7 @@ using Dralarix.Data.Repositories;
 namespace Dralarix.Data;
 
 /// <summary>
-/// تسجيل خدمات البيانات. النسخة 2.0: SQL Server/EF Core، وحدة عمل ومستودع أجهزة
+/// تسجيل خدمات البيانات: SQL Server/EF Core، وحدة عمل ومستودع أجهزة
 /// عابران مع DbContext جديد من DbContextFactory لكل طلب.
 /// </summary>
 public static class DataServiceExtensions
@@ -22,7 +22,7 @@ public static class DataServiceExtensions
         // A blank or whitespace connection string falls back to the local default database.
         services.AddDbContextFactory<AppDbContext>(options =>
             options.UseSqlServer(
-                string.IsNullOrWhiteSpace(connectionString) ? DefaultConnectionString : connectionString!,
+                string.IsNullOrWhiteSpace(connectionString) ? DefaultConnectionString : connectionString,
                 sql => sql.EnableRetryOnFailure()));
 
         // Each resolution gets its own new context, so two unit-of-work instances never share
