@@ -25,7 +25,7 @@ internal static class ImagesApi
 
             return Results.Json(new
             {
-                max = 6,
+                max = DeviceImage.MaxPerDevice,
                 images = items.Select(i => new { id = i.Id, createdAt = i.CreatedAt, url = $"/api/images/{i.Id}" })
             });
         });
@@ -84,15 +84,15 @@ internal static class ImagesApi
             // The count and the later adds are separate steps, so two uploads running at once can
             // each pass this check and together exceed 6.
             var existing = await unitOfWork.Images.CountAsync(i => i.DeviceId == id);
-            var remaining = 6 - existing;
+            var remaining = DeviceImage.MaxPerDevice - existing;
 
             // Refuses the whole batch rather than saving part of it, so nothing is stored when the
             // files would push the device past 6 images. With 4 stored, remaining is 2, and
             // sending 3 files fails.
             if (remaining <= 0 || files.Count > remaining)
                 throw new BusinessRuleException(remaining <= 0
-                    ? $"للجهاز {6} صور (الحد الأقصى)؛ لا يمكن إضافة المزيد"
-                    : $"يمكن إضافة {remaining} صورة فقط لهذا الجهاز (الحد {6})");
+                    ? $"للجهاز {DeviceImage.MaxPerDevice} صور (الحد الأقصى)؛ لا يمكن إضافة المزيد"
+                    : $"يمكن إضافة {remaining} صورة فقط لهذا الجهاز (الحد {DeviceImage.MaxPerDevice})");
 
             foreach (var file in files)
             {

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Dralarix.Core.Entities;
 using Dralarix.Core.Interfaces;
 using Dralarix.Core.Models;
 using Dralarix.Data;
@@ -25,7 +26,7 @@ public sealed class LanWebServer : IAsyncDisposable, IDisposable
     public const int Port = 5000;
 
     /// <summary>Six photos of 25 MB each (ImagesApi) with room for the form's own bytes.</summary>
-    private const long MaxBodyBytes = 6 * 26214400L + 1048576L;
+    private const long MaxBodyBytes = DeviceImage.MaxPerDevice * 26214400L + 1048576L;
 
     private readonly SemaphoreSlim _gate = new(1, 1);
     private WebApplication? _app;
