@@ -356,7 +356,7 @@ internal static partial class OrdersApi
             RestockParts = restock,
             RefundCustomer = refund,
             ExternalParts = cancelling ? request.ExternalParts : null,
-            TechnicianId = order.TechnicianId ?? (user.HasCommission ? (int?)user.Id : null),
+            TechnicianId = order.TechnicianId ?? (user.HasCommission ? user.Id : null),
             WarrantyDays = order.WarrantyDays
         }, user.UserName);
 
