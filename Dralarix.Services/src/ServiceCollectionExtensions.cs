@@ -52,17 +52,17 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IAuthenticationService, AuthenticationService>();
         services.AddSingleton<ITrialSecurityService, TrialSecurityService>();
 
-        // Cloud tracking and updates (issue 8): the worker App starts pushes orders to the tracking
+        // Cloud tracking and updates: the worker App starts pushes orders to the tracking
         // website; the update service reads the update server's manifest.
         services.AddSingleton<CloudSyncWorker>();
         services.AddSingleton<IUpdateService>(_ => new UpdateService(new HttpClient()));
 
-        // Orders (issue 5): the order service, and the stock monitor, one worker that is also the IStockMonitor.
+        // Orders: the order service, and the stock monitor, one worker that is also the IStockMonitor.
         services.AddSingleton<IOrderService, Orders.OrderService>();
         services.AddSingleton<Background.StockMonitorWorker>();
         services.AddSingleton<IStockMonitor>(provider => provider.GetRequiredService<Background.StockMonitorWorker>());
 
-        // WhatsApp (issue 7): the options as last saved, one browser session behind both interfaces,
+        // WhatsApp: the options as last saved, one browser session behind both interfaces,
         // and the pickup reminders.
         services.AddSingleton<WhatsAppOptionsStore>();
         services.AddSingleton<IWhatsAppOptionsStore>(provider => provider.GetRequiredService<WhatsAppOptionsStore>());
@@ -72,7 +72,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IWhatsAppSessionManager>(provider => provider.GetRequiredService<WhatsAppWebService>());
         services.AddSingleton<PickupReminderWorker>();
 
-        // Compatibility page and printer list (issue 6): one compatibility service per page, as its
+        // Compatibility page and printer list: one compatibility service per page, as its
         // global search keeps the term's results between pages.
         services.AddTransient<ICompatibilityService, CompatibilityService>();
         services.AddSingleton<IPrinterCatalog, PrinterCatalog>();
