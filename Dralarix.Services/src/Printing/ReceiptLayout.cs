@@ -26,10 +26,10 @@ internal sealed class ReceiptLayout
     {
         Paper = paper;
         IsThermal = paper == ReceiptPaperSize.Thermal;
-        // 3.7795275590551185 is 96 / 25.4, the number of WPF device-independent units per
+        // PrintHelper.DipPerMillimetre is 96 / 25.4, the number of WPF device-independent units per
         // millimetre, so 80 mm gives about 302.4 units and 148 mm about 559.4 units.
-        PageWidth = (IsThermal ? 80 : 148) * 3.7795275590551185;
-        Margin = (IsThermal ? 4 : 9) * 3.7795275590551185;
+        PageWidth = (IsThermal ? 80 : 148) * PrintHelper.DipPerMillimetre;
+        Margin = (IsThermal ? 4 : 9) * PrintHelper.DipPerMillimetre;
         _fontScale = IsThermal ? 1 : 1.18;
         // The root width is the page less both margins. On thermal paper that is 302.4 - 2 × 15.1,
         // about 272.1 units. Right-to-left flow is inherited by every child, so elements that must
@@ -49,7 +49,7 @@ internal sealed class ReceiptLayout
     /// Thermal rolls return null so the page grows with the content. A5 landscape returns a fixed
     /// 210 mm, about 793.7 units.
     /// </summary>
-    public double? FixedPageHeight => IsThermal ? null : 210 * 3.7795275590551185;
+    public double? FixedPageHeight => IsThermal ? null : 210 * PrintHelper.DipPerMillimetre;
     public static ReceiptLayout For(AppSettings settings) => new(settings.ReceiptPaperSize);
     public FrameworkElement Content => _root;
     private double Size(double baseSize) => baseSize * _fontScale;
@@ -69,8 +69,8 @@ internal sealed class ReceiptLayout
             {
                 Source = logo,
                 Stretch = Stretch.Uniform,
-                MaxHeight = (IsThermal ? 18 : 22) * 3.7795275590551185,
-                MaxWidth = (IsThermal ? 48 : 60) * 3.7795275590551185,
+                MaxHeight = (IsThermal ? 18 : 22) * PrintHelper.DipPerMillimetre,
+                MaxWidth = (IsThermal ? 48 : 60) * PrintHelper.DipPerMillimetre,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 FlowDirection = FlowDirection.LeftToRight
             }, 0, 4);
@@ -267,7 +267,7 @@ internal sealed class ReceiptLayout
         var block = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
         // The QR image is fixed at 30 or 28 mm whatever the bitmap size. The 320×320 source is
         // scaled to that size.
-        var qrSize = (IsThermal ? 30 : 28) * 3.7795275590551185;
+        var qrSize = (IsThermal ? 30 : 28) * PrintHelper.DipPerMillimetre;
         if (!string.IsNullOrWhiteSpace(trackingUrl))
         {
             var qr = PrintHelper.CreateBarcode(trackingUrl, ZXing.BarcodeFormat.QR_CODE, 320, 320);
@@ -292,8 +292,8 @@ internal sealed class ReceiptLayout
             block.Children.Add(new Image
             {
                 Source = code,
-                Width = (IsThermal ? 50 : 55) * 3.7795275590551185,
-                Height = 9 * 3.7795275590551185,
+                Width = (IsThermal ? 50 : 55) * PrintHelper.DipPerMillimetre,
+                Height = 9 * PrintHelper.DipPerMillimetre,
                 Stretch = Stretch.Fill,
                 FlowDirection = FlowDirection.LeftToRight
             });
