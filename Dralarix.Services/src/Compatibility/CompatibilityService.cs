@@ -26,10 +26,10 @@ public class CompatibilityService : ICompatibilityService
     }
 
     public async Task<IReadOnlyList<CompatibilityCategory>> GetCategoriesAsync(
-        bool hasService, CancellationToken cancellationToken = default)
+        bool includeServiceParts, CancellationToken cancellationToken = default)
     {
         var parts = await LoadPartsAsync(cancellationToken);
-        return parts.Where(p => hasService || !p.Item.IsService)
+        return parts.Where(p => includeServiceParts || !p.Item.IsService)
             .SelectMany(p => p.Models).Select(m => m.Platform).Distinct().Order()
             .Select(p => new CompatibilityCategory { Id = p.ToString(), Name = p.ToLabel() })
             .ToList();

@@ -8,9 +8,9 @@ namespace Dralarix.Services.Compatibility;
 public interface ICompatibilityService
 {
     /// <summary>
-    /// Categories holding at least one part; hasService counts service items as parts too.
+    /// Categories holding at least one part; includeServiceParts counts service items as parts too.
     /// </summary>
-    Task<IReadOnlyList<CompatibilityCategory>> GetCategoriesAsync(bool hasService, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<CompatibilityCategory>> GetCategoriesAsync(bool includeServiceParts, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<CompatibilityPart>> GetPartsForCategoryAsync(string categoryId, bool includeServiceParts, CancellationToken cancellationToken = default);
 

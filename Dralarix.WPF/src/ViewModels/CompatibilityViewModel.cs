@@ -64,7 +64,7 @@ namespace Dralarix.WPF.ViewModels
             CategoryStatusMessage = "جارٍ تحميل التصنيفات...";
             try
             {
-                var list = await _service.GetCategoriesAsync(hasService: false);
+                var list = await _service.GetCategoriesAsync(includeServiceParts: false);
                 Categories = new ObservableCollection<CompatibilityCategory>(list);
                 CategoryStatusMessage = Categories.Count > 0 ? string.Empty : "لا توجد تصنيفات متاحة.";
             }

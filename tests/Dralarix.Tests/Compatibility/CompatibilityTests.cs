@@ -45,7 +45,7 @@ public class CompatibilityTests
         var compatibility = services.GetRequiredService<ICompatibilityService>();
         Assert.NotSame(compatibility, services.GetRequiredService<ICompatibilityService>());
 
-        var categories = await compatibility.GetCategoriesAsync(hasService: false);
+        var categories = await compatibility.GetCategoriesAsync(includeServiceParts: false);
         Assert.Equal(["أندرويد", "iOS"], categories.Select(c => c.Name));
         var parts = await compatibility.GetPartsForCategoryAsync(categories[1].Id, includeServiceParts: false);
         Assert.Equal(["شاشة iPhone 13", "غطاء خلفي عام"], parts.Select(p => p.Name));
