@@ -113,13 +113,13 @@ public class SupplierService : ISupplierService
         foreach (var transaction in transactions)
         {
             running += transaction.BalanceEffect;
-            var isPayment = transaction.BalanceEffect > 0;
+            var isPurchase = transaction.BalanceEffect > 0;
             rows.Add(new SupplierStatementRow(
                 transaction.TransactionDate,
                 transaction.TransactionType.ToLabel(),
                 transaction.InvoiceNumber,
-                isPayment ? transaction.Amount : 0,
-                isPayment ? 0 : transaction.Amount,
+                isPurchase ? transaction.Amount : 0,
+                isPurchase ? 0 : transaction.Amount,
                 running,
                 transaction.Notes));
         }
