@@ -15,7 +15,7 @@ namespace Dralarix.Services.Printing;
 internal sealed class ReceiptLayout
 {
     public const string Currency = "د.ع";
-    private readonly System.Windows.Controls.StackPanel _root;
+    private readonly StackPanel _root;
     private readonly double _fontScale;
     private static readonly Brush Ink = Brushes.Black;
     private static readonly Brush Muted = new SolidColorBrush(Color.FromRgb(0x55, 0x55, 0x55));

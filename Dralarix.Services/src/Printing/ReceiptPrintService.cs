@@ -64,10 +64,10 @@ public class ReceiptPrintService : IReceiptPrintService
         layout.Meta(
             ("المورد", statement.SupplierName),
             ("الهاتف", statement.Phone),
-            ("تاريخ الكشف", System.DateTime.Now.ToString("yyyy/MM/dd HH:mm")),
+            ("تاريخ الكشف", DateTime.Now.ToString("yyyy/MM/dd HH:mm")),
             ("عدد الحركات", statement.Rows.Count.ToString()));
 
-        System.Collections.Generic.List<System.Collections.Generic.IReadOnlyList<string>> rows = new();
+        List<IReadOnlyList<string>> rows = new();
         // A zero opening balance adds no row, so a new supplier's statement starts directly with
         // its first movement.
         if (statement.OpeningBalance != decimal.Zero)
@@ -98,7 +98,7 @@ public class ReceiptPrintService : IReceiptPrintService
                     ? new[] { 1.3, 1.7, 1.2, 1.2, 1.3 }
                     : new[] { 1.6, 2.2, 1.2, 1.2, 1.3 },
                 rows,
-                new System.Collections.Generic.HashSet<int> { 2, 3, 4 });
+                new HashSet<int> { 2, 3, 4 });
 
         // The totals sum every row's debit and credit and leave out the opening balance. A closing
         // balance of zero or more is shown as owed to the supplier, a negative one as credit with
@@ -110,7 +110,7 @@ public class ReceiptPrintService : IReceiptPrintService
                 ("إجمالي المبالغ المدفوعة", statement.Rows.Sum(r => r.Credit))
             },
             (statement.ClosingBalance >= decimal.Zero ? "الباقي بذمتنا (ديون للمورد)" : "رصيد لنا عند المورد",
-             System.Math.Abs(statement.ClosingBalance)))
+             Math.Abs(statement.ClosingBalance)))
             .Footer();
 
         return layout;
@@ -138,7 +138,7 @@ public class ReceiptPrintService : IReceiptPrintService
             .TitleBand("فاتورة استلام جهاز")
             .Meta(
                 ("رقم الفاتورة", (order.InvoiceId ?? order.Id).ToString()),
-                ("التاريخ", (order.ReceivedAt ?? System.DateTime.Now).ToString("yyyy/MM/dd HH:mm")),
+                ("التاريخ", (order.ReceivedAt ?? DateTime.Now).ToString("yyyy/MM/dd HH:mm")),
                 ("الموظف", order.CreatedBy))
             .Section("بيانات العميل")
             .Rows(
@@ -187,7 +187,7 @@ public class ReceiptPrintService : IReceiptPrintService
     {
         // An undelivered order uses the time of printing, and that same moment starts both the
         // whole-order warranty box and each line's dated warranty.
-        System.DateTime delivered = order.DeliveredAt ?? System.DateTime.Now;
+        DateTime delivered = order.DeliveredAt ?? DateTime.Now;
 
         // Used only when WarrantyDays is zero or less and at least one part carries its own
         // warranty; claim orders point to the new parts.
@@ -280,9 +280,9 @@ public class ReceiptPrintService : IReceiptPrintService
     /// <summary>
     /// بنود الوصل. لإيصال الضمان يُكتب ضمان كل بند مع تاريخ بدايته ونهايته.
     /// </summary>
-    private static System.Collections.Generic.IReadOnlyList<ReceiptItem> ItemsOf(
+    private static IReadOnlyList<ReceiptItem> ItemsOf(
         DeviceOrder order,
-        System.DateTime? warrantyStart = null)
+        DateTime? warrantyStart = null)
         => order.Lines
             .Select(l => new ReceiptItem(
                 order.IsWarrantyClaim && !l.IsService ? l.Description + " (جديدة)" : l.Description,
@@ -298,7 +298,7 @@ public class ReceiptPrintService : IReceiptPrintService
     /// <summary>
     /// نص الضمان لكل بند. بعد التسليم يُذكر تاريخ البداية والنهاية.
     /// </summary>
-    private static string? WarrantyNote(string? text, System.DateTime? start, bool isReplacement)
+    private static string? WarrantyNote(string? text, DateTime? start, bool isReplacement)
     {
         // An empty or blank warranty text gives the line no note at all.
         if (string.IsNullOrWhiteSpace(text))

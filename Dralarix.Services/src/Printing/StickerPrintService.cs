@@ -167,7 +167,7 @@ public class StickerPrintService : IDeviceStickerPrintService
         }
 
         // The image is stretched to the content width at a fixed height of 5.5 mm.
-        content.Children.Add(new System.Windows.Controls.Image
+        content.Children.Add(new Image
         {
             Source = barcode,
             Height = 5.5 * PrintHelper.DipPerMillimetre,
