@@ -8,6 +8,7 @@ using Dralarix.Services.Compatibility;
 using Dralarix.Services.Customers;
 using Dralarix.Services.Inventory;
 using Dralarix.Services.Licensing;
+using Dralarix.Services.Orders;
 using Dralarix.Services.Printing;
 using Dralarix.Services.Purchasing;
 using Dralarix.Services.Reports;
@@ -58,9 +59,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IUpdateService>(_ => new UpdateService(new HttpClient()));
 
         // Orders: the order service, and the stock monitor, one worker that is also the IStockMonitor.
-        services.AddSingleton<IOrderService, Orders.OrderService>();
-        services.AddSingleton<Background.StockMonitorWorker>();
-        services.AddSingleton<IStockMonitor>(provider => provider.GetRequiredService<Background.StockMonitorWorker>());
+        services.AddSingleton<IOrderService, OrderService>();
+        services.AddSingleton<StockMonitorWorker>();
+        services.AddSingleton<IStockMonitor>(provider => provider.GetRequiredService<StockMonitorWorker>());
 
         // WhatsApp: the options as last saved, one browser session behind both interfaces,
         // and the pickup reminders.
