@@ -133,7 +133,7 @@ public class ReportService : IReportService
             decimal revenue = delivered.Where(d => StepOf(d.DeliveredAt!.Value, monthly) == current)
                 .Sum(d => d.LaborCost - d.Discount + d.PartsCost);
 
-            decimal partsCost = delivered.Where(d => StepOf(d.DeliveredAt!.Value, monthly) == current)
+            decimal shopCost = delivered.Where(d => StepOf(d.DeliveredAt!.Value, monthly) == current)
                 .Sum(d => d.ShopCost);
 
             decimal charges = expenses.Where(e => StepOf(e.ExpenseDate, monthly) == current).Sum(e => e.Amount)
@@ -141,7 +141,7 @@ public class ReportService : IReportService
                 + commissions.Where(c => StepOf(c.TransactionDate, monthly) == current).Sum(c => c.BalanceEffect);
 
             points.Add(new ProfitPoint(current, current.ToString(monthly ? "MM/yyyy" : "dd/MM"),
-                revenue, revenue - partsCost - charges));
+                revenue, revenue - shopCost - charges));
         }
 
         return points;
