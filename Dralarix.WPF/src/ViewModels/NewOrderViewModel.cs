@@ -22,15 +22,15 @@ namespace Dralarix.WPF.ViewModels;
 /// </summary>
 public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigationAware
 {
-    // تحكّم في تحميل قاعدة تصل آلافًا
+    // تحكّم في تحميل قاعدة تصل آلافًا
     private const int MaxCustomerSuggestions = 500;
-    // تنبيه للعميل الجديد عند إدخال الرقم في الاستلام
+    // تنبيه للعميل الجديد عند إدخال الرقم في الاستلام
     private static readonly TimeSpan PhoneLookupDelay = TimeSpan.FromMilliseconds(300);
 
-    // G-11: أقل عدد أرقام يُعد رقم هاتف صالحاً
+    // أقل عدد أرقام يُعد رقم هاتف صالحاً
     private const int MinPhoneDigits = 7;
 
-    // دليل #1: انتظار أقصى 15 ثانية لربط التتبع قبل متابعة الحفظ دونه
+    // انتظار أقصى 15 ثانية لربط التتبع قبل متابعة الحفظ دونه
     private static readonly TimeSpan CloudTrackingWait = TimeSpan.FromSeconds(15);
     private const string ListSeparator = "، ";
 
@@ -48,7 +48,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
     private readonly ICustomerService _customers;
     private readonly IDeviceModelService _deviceModels;
     private readonly ICloudTrackingService _tracking;
-    // R3-13: آخر نتيجة بحث، تمنع تنبيهاً قديماً من رقم تغيّر لاحقاً
+    // آخر نتيجة بحث، تمنع تنبيهاً قديماً من رقم تغيّر لاحقاً
     private int _phoneLookupVersion;
     private bool _isSyncingModel;
 
@@ -240,13 +240,13 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
 
     public ObservableCollection<CatalogItem> Catalog { get; } = [];
 
-    // G-1: قطع / خدمات سريعة شائعة تظهر كأزرار قبل البحث
+    // قطع / خدمات سريعة شائعة تظهر كأزرار قبل البحث
     public ObservableCollection<CatalogItem> QuickServices { get; } = [];
 
-    // TRKR-5: منصات جهاز الاستلام المعروضة (الكل يعني عدم اشتراط منصة)
+    // منصات جهاز الاستلام المعروضة (الكل يعني عدم اشتراط منصة)
     public IReadOnlyList<PlatformOption> PlatformOptions { get; }
 
-    // G-3: موديلات المنصة المعروضة فقط أثناء الكتابة (typeahead)
+    // موديلات المنصة المعروضة فقط أثناء الكتابة (typeahead)
     public ObservableCollection<DeviceModel> PlatformModels { get; } = [];
 
     private List<DeviceModel> _allModels = [];
@@ -468,7 +468,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
             SelectedCatalogItem = null;
     }
 
-    // G-1: زر واحد يضيف الخدمة المختارة فوراً بكمية 1.
+    // زر واحد يضيف الخدمة المختارة فوراً بكمية 1.
     [RelayCommand]
     private void AddQuickService(CatalogItem? service)
     {
@@ -621,7 +621,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
 
         try
         {
-            // NB-2: تأخير صغير يمنع استعلامات متتالية أثناء الكتابة.
+            // تأخير صغير يمنع استعلامات متتالية أثناء الكتابة.
             await Task.Delay(PhoneLookupDelay);
             // Checked after the delay, so only the last phone typed within 300 ms reaches the
             // database.
@@ -676,7 +676,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
     }
 
     /// <summary>
-    /// G-3: هل ينتمي الموديل إلى باقة المنصة؟ الباقة «windows» تشمل الماك.
+    /// هل ينتمي الموديل إلى باقة المنصة؟ الباقة «windows» تشمل الماك.
     /// «الكل» لا يمنع أي موديل.
     /// </summary>
     private static bool BelongsTo(DeviceModel model, PlatformOption option)
@@ -688,7 +688,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
     }
 
     /// <summary>
-    /// G-3: أثناء الكتابة تظهر موديلات المنصة المختارة فقط (typeahead).
+    /// أثناء الكتابة تظهر موديلات المنصة المختارة فقط (typeahead).
     /// </summary>
     private void RefreshPlatformModels()
     {
@@ -702,7 +702,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
             Reset(PlatformModels, filtered);
     }
 
-    // NB-1: يُعاد تحميل الموديلات بعد إدارة الموديلات ليظهر الجديد فوراً في المنصة.
+    // يُعاد تحميل الموديلات بعد إدارة الموديلات ليظهر الجديد فوراً في المنصة.
     [RelayCommand]
     private async Task ManageModelsAsync()
     {
@@ -746,7 +746,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
             SelectedDeviceType = DeviceTypes.FirstOrDefault(t => t.Id == selectedTypeId);
 
             Reset(Customers, customers);
-            // G-3: الكل يُحمَّل (typeahead يعرض حسب المنصة المختارة فقط)
+            // الكل يُحمَّل (typeahead يعرض حسب المنصة المختارة فقط)
             _allModels = [.. models];
 
             _allCatalog =
