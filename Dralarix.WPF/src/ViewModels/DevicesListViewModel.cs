@@ -12,7 +12,7 @@ using Dralarix.WPF.Navigation;
 
 namespace Dralarix.WPF.ViewModels;
 
-/// <summary>@see docs/business-logic.md#device-order — SCR-004 — سجل الأجهزة.</summary>
+/// <summary>سجل الأجهزة.</summary>
 public partial class DevicesListViewModel : ObservableObject, INavigationAware, ISearchHost
 {
     private static readonly TimeSpan SearchDelay = TimeSpan.FromMilliseconds(350);
@@ -167,7 +167,6 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
     // ---------------------------------------------------------- Load
 
     [RelayCommand]
-    // @see docs/business-logic.md#device-order
     private async Task LoadAsync()
     {
         // Each load takes a new version number. A result is applied only if no later load has
@@ -244,7 +243,7 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
 
     // ---------------------------------------------------------- Selection actions
 
-    /// <summary>@see docs/business-logic.md#device-order — عرض صور الجهاز</summary>
+    /// <summary>عرض صور الجهاز</summary>
     [RelayCommand]
     private async Task ShowImagesAsync(DeviceOrder? order)
     {
@@ -256,7 +255,7 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
             await LoadAsync();
     }
 
-    /// <summary>@see docs/business-logic.md#device-order — الإرجاع للضمان لجهاز سبق تسليمه</summary>
+    /// <summary>الإرجاع للضمان لجهاز سبق تسليمه</summary>
     [RelayCommand]
     private void ReturnForWarranty(DeviceOrder? order)
     {
@@ -278,7 +277,7 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
         WeakReferenceMessenger.Default.Send(new NavigateMessage(AppPage.NewOrder, order));
     }
 
-    /// <summary>@see docs/business-logic.md#pattern-lock — عرض شكل القفل المدخل</summary>
+    /// <summary>عرض شكل القفل المدخل</summary>
     [RelayCommand]
     private void ShowPattern(DeviceOrder? order)
     {
@@ -308,7 +307,7 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
     [RelayCommand(CanExecute = nameof(CanDeliver))]
     private Task DeliverAsync() => OpenStatusDialogAsync(DeviceStatus.Delivered);
 
-    /// <summary>@see docs/business-logic.md#device-order — حذف أمر الصيانة</summary>
+    /// <summary>حذف أمر الصيانة</summary>
     [RelayCommand(CanExecute = nameof(CanDelete))]
     private async Task DeleteAsync()
     {
@@ -355,17 +354,17 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
         }
     }
 
-    /// <summary>@see docs/business-logic.md#printing-contract — SCR-004 إعادة طباعة</summary>
+    /// <summary>إعادة طباعة</summary>
     [RelayCommand(CanExecute = nameof(HasSelection))]
     private Task ReprintReceiptAsync() =>
         PrintAsync((order, s) => _receiptPrinter.PrintReceipt(order, s));
 
-    // @see docs/business-logic.md#printing-contract — SCR-004 طباعة ستيكر الجهاز
+    // طباعة ستيكر الجهاز
     [RelayCommand(CanExecute = nameof(HasSelection))]
     private Task PrintDeviceStickerAsync() =>
         PrintAsync((order, s) => _stickerPrinter.PrintDeviceSticker(order, s));
 
-    /// <summary>@see docs/business-logic.md#whatsapp-cloudapi — قالب حسب الحالة</summary>
+    /// <summary>قالب حسب الحالة</summary>
     [RelayCommand(CanExecute = nameof(CanWhatsApp))]
     private void SendWhatsApp()
     {
@@ -385,7 +384,7 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
         _snackbar.Show($"جارٍ إرسال رسالة الواتساب إلى {order.CustomerName} في الخلفية");
     }
 
-    /// <summary>@see docs/business-logic.md#device-order — تغيير الحالة عبر الحوار</summary>
+    /// <summary>تغيير الحالة عبر الحوار</summary>
     private async Task OpenStatusDialogAsync(DeviceStatus? presetStatus)
     {
         if (_dialogs.ShowUpdateStatus(SelectedDevice!, presetStatus))
@@ -434,7 +433,7 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
     partial void OnToDateChanged(DateTime? value) => ReloadIfActive();
     partial void OnSelectedDeviceTypeChanged(DeviceType value) => ReloadIfActive();
 
-    // @see docs/business-logic.md#device-order — عرض بطاقات/أعمدة
+    // عرض بطاقات/أعمدة
     partial void OnIsKanbanViewChanged(bool value)
     {
         // Saved in the static field so the next instance of this page starts in the same view.
@@ -448,7 +447,7 @@ public partial class DevicesListViewModel : ObservableObject, INavigationAware, 
             LoadCommand.Execute(null);
     }
 
-    /// <summary>@see docs/ui-requirements.md#72-filters — كل حرف يعيد الشبكة، مع تأخير خفيف.</summary>
+    /// <summary>كل حرف يعيد الشبكة، مع تأخير خفيف.</summary>
     private async Task DebouncedLoadAsync()
     {
         // Each keystroke cancels the pending delay. Only a pause of 350 ms with no typing reaches
