@@ -485,9 +485,9 @@ public partial class InventoryViewModel : ObservableObject, IHotkeySave, ISearch
         // أصناف الخدمة ليست سلعاً — لا تُقاس بمؤشرات المخزون
         var tracked = _allItems.Where(i => !i.IsService).ToList();
         _countTile.Value = _allItems.Count.ToString("N0");
-        _costTile.Value = tracked.Sum(i => (decimal)i.Quantity * i.PurchasePrice)
+        _costTile.Value = tracked.Sum(i => i.Quantity * i.PurchasePrice)
                           .ToString("N0") + " د.ع";
-        _saleTile.Value = tracked.Sum(i => (decimal)i.Quantity * i.SellingPrice)
+        _saleTile.Value = tracked.Sum(i => i.Quantity * i.SellingPrice)
                           .ToString("N0") + " د.ع";
         _lowTile.Value = tracked.Count(i => i.IsLowStock).ToString("N0");
     }
