@@ -16,7 +16,7 @@ public partial class ImageGalleryViewModel : ObservableObject
     public const double MinZoom = 0.25;
     public const double MaxZoom = 5.0;
     private const double ZoomStep = 0.25;
-    private const int MaxImagesPerDevice = 6;
+    private const int MaxImagesPerDevice = DeviceImage.MaxPerDevice;
 
     private readonly Func<IUnitOfWork> _unitOfWorkFactory;
     private readonly IDialogService _dialogs;

@@ -567,7 +567,7 @@ public partial class NewOrderViewModel : ObservableObject, IHotkeySave, INavigat
     // ===================== صور حالة الجهاز =====================
     // تُجهَّز عند الإضافة عبر IImageProcessor وتُحفظ مع الجهاز.
 
-    private bool CanAddImages() => Images.Count < 6;
+    private bool CanAddImages() => Images.Count < DeviceImage.MaxPerDevice;
 
     [RelayCommand(CanExecute = nameof(CanAddImages))]
     private void AddImages()
