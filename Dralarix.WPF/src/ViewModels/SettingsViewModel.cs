@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Dralarix.Core.Entities;
 using Dralarix.Core.Interfaces;
+using Dralarix.Services.Printing;
 using Dralarix.WPF.Infrastructure;
 using Dralarix.WPF.Navigation;
 using CommunityToolkit.Mvvm.Messaging;
@@ -94,13 +95,13 @@ public partial class SettingsViewModel : ObservableObject, IHotkeySave
     private PaperOption _selectedPaper = PaperOption.All[0];
 
     [ObservableProperty]
-    private double _stickerWidth = 50;
+    private double _stickerWidth = StickerPrintService.DefaultWidthMm;
 
     [ObservableProperty]
-    private double _stickerHeight = 25;
+    private double _stickerHeight = StickerPrintService.DefaultHeightMm;
 
     [ObservableProperty]
-    private double _stickerFontSize = 11;
+    private double _stickerFontSize = StickerPrintService.DefaultFontSize;
 
     [ObservableProperty]
     private string _trackingApiUrl = string.Empty;
