@@ -24,7 +24,7 @@ public partial class DashboardViewModel : ObservableObject, IRecipient<OrdersCha
     private readonly StatCard _inspectionCard = new("قيد الفحص", PackIconKind.ClipboardPulseOutline, "Status.Inspection", DeviceStatus.Inspection);
     private readonly StatCard _inProgressCard = new("جاري الصيانة", PackIconKind.HandTruck, "Status.InProgress", DeviceStatus.InProgress);
     private readonly StatCard _repairedCard = new("جاهزة للتسليم", PackIconKind.CheckDecagram, "Status.Repaired", DeviceStatus.Repaired);
-    private readonly StatCard _rejectedCard = new("تعذر إصلاحها", PackIconKind.CloseCircleOutline, "Status.Cancelled", DeviceStatus.Cancelled);
+    private readonly StatCard _cancelledCard = new("تعذر إصلاحها", PackIconKind.CloseCircleOutline, "Status.Cancelled", DeviceStatus.Cancelled);
     private readonly StatCard _incomeCard = new("مقبوضات اليوم", PackIconKind.CurrencyUsdCircle, "Accent.Income");
 
     public DashboardViewModel(Func<IUnitOfWork> unitOfWorkFactory, ISnackbarService snackbar, IUserSession session)
@@ -36,7 +36,7 @@ public partial class DashboardViewModel : ObservableObject, IRecipient<OrdersCha
         Greeting = $"مرحباً بعودتك، {session.CurrentUser?.Name}".TrimEnd(' ', '،');
         Cards = new ObservableCollection<StatCard>
         {
-            _totalCard, _inspectionCard, _inProgressCard, _repairedCard, _rejectedCard, _incomeCard
+            _totalCard, _inspectionCard, _inProgressCard, _repairedCard, _cancelledCard, _incomeCard
         };
 
         // Auto-refresh counters reactively across views when an order changes.
@@ -62,7 +62,7 @@ public partial class DashboardViewModel : ObservableObject, IRecipient<OrdersCha
     private int _repairedCount;
 
     [ObservableProperty]
-    private int _rejectedCount;
+    private int _cancelledCount;
 
     [ObservableProperty]
     private int _deliveredCount;
@@ -98,7 +98,7 @@ public partial class DashboardViewModel : ObservableObject, IRecipient<OrdersCha
             PendingInspectionCount = stats.InspectionCount;
             InProgressCount = stats.InProgressCount;
             RepairedCount = stats.RepairedCount;
-            RejectedCount = stats.CancelledCount;
+            CancelledCount = stats.CancelledCount;
             DeliveredCount = stats.DeliveredCount;
             TodayIncome = stats.TodayIncome;
 
@@ -108,7 +108,7 @@ public partial class DashboardViewModel : ObservableObject, IRecipient<OrdersCha
             _inspectionCard.Value = PendingInspectionCount.ToString("N0");
             _inProgressCard.Value = InProgressCount.ToString("N0");
             _repairedCard.Value = RepairedCount.ToString("N0");
-            _rejectedCard.Value = RejectedCount.ToString("N0");
+            _cancelledCard.Value = CancelledCount.ToString("N0");
             _incomeCard.Value = TodayIncome.ToString("N0") + " د.ع";
 
             // Cleared and refilled in place so bindings keep the same collection instance.
