@@ -596,15 +596,15 @@ public partial class UpdateStatusViewModel : ObservableObject
             {
                 // WhatsApp text needs the full model (lines for the approval estimate),
                 // so re-read with details when the status message builder requires it.
-                var message = updated;
+                var messageOrder = updated;
                 if (updated.Status == DeviceStatus.AwaitingApproval)
                 {
                     await using var detailsContext = _unitOfWorkFactory();
-                    message = await detailsContext.Devices.GetWithDetailsAsync(updated.Id) ?? updated;
+                    messageOrder = await detailsContext.Devices.GetWithDetailsAsync(updated.Id) ?? updated;
                 }
                 // The WhatsApp message is sent without awaiting it, so a send failure is not
                 // caught here.
-                _ = _whatsApp.SendAsync(message.CustomerPhone, BuildStatusMessage(message));
+                _ = _whatsApp.SendAsync(messageOrder.CustomerPhone, BuildStatusMessage(messageOrder));
             }
             if (IsDelivery && PrintWarranty)
             {
