@@ -560,7 +560,7 @@ public partial class InventoryViewModel : ObservableObject, IHotkeySave, ISearch
         if (value != DevicePlatform.All)
         {
             // ToList takes a snapshot first, because deselecting a choice changes SelectedModels
-            // through OnModelChoiceChanged. Choosing the platform None keeps the existing
+            // through OnModelChoiceChanged. Choosing the platform All keeps the existing
             // selection.
             foreach (var choice in _allModelChoices
                          .Where(c => c.IsSelected && c.Platform != value).ToList())

@@ -368,7 +368,7 @@ public partial class UpdateStatusViewModel : ObservableObject
         WarrantyDays = order.WarrantyDays;
         SendWhatsApp = CanSendWhatsApp;
         var status = presetStatus ?? order.Status;
-        // Setting the status fires OnSelectedStatusChanged. For Cancelled or ClientRejected, that
+        // Setting the status fires OnSelectedStatusChanged. For Cancelled or CustomerRejected, that
         // handler overwrites the FinalCost loaded above.
         SelectedStatus = Statuses.Contains(status) ? status : Statuses[0];
         SuggestPayment();
@@ -537,7 +537,7 @@ public partial class UpdateStatusViewModel : ObservableObject
         OnPropertyChanged(nameof(IsRejection));
         OnPropertyChanged(nameof(IsCancellation));
         OnPropertyChanged(nameof(CanReportAdditionalFault));
-        // The additional-fault mode only applies to WaitingApproval. Leaving that status drops the
+        // The additional-fault mode only applies to AwaitingApproval. Leaving that status drops the
         // fault text.
         if (value != DeviceStatus.AwaitingApproval && IsAdditionalFault) CancelAdditionalFault();
         OnPropertyChanged(nameof(ShowRefundOption));
