@@ -143,7 +143,7 @@ public partial class DashboardViewModel : ObservableObject, IRecipient<OrdersCha
         => WeakReferenceMessenger.Default.Send(new NavigateMessage(AppPage.Devices, DeviceStatus.Repaired));
 
     [RelayCommand]
-    private void OpenSales()
+    private void OpenReports()
         => WeakReferenceMessenger.Default.Send(new NavigateMessage(AppPage.Reports));
 
     [RelayCommand]
