@@ -397,12 +397,12 @@ internal sealed class ReceiptLayout
     private void AddTableRow(Grid grid, int row, bool header, string name, string quantity, string price, string total, string? note = null)
     {
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var size = header ? Size(9.5) : Size(9.5);
+        var size = Size(9.5);
         var weight = header ? FontWeights.Bold : FontWeights.Normal;
         var nameStack = new StackPanel();
         nameStack.Children.Add(TextLine(name, size, header ? weight : FontWeights.SemiBold, TextAlignment.Left));
         if (!string.IsNullOrWhiteSpace(note))
-            nameStack.Children.Add(TextLine(note!, Size(8.5), FontWeights.Bold, TextAlignment.Left));
+            nameStack.Children.Add(TextLine(note, Size(8.5), FontWeights.Bold, TextAlignment.Left));
         var cells = header
             ? new UIElement[] { nameStack, TextLine(quantity, size, weight, TextAlignment.Center), TextLine(price, size, weight, TextAlignment.Right), TextLine(total, size, weight, TextAlignment.Right) }
             : new UIElement[] { nameStack, Numeric(quantity, size, weight, TextAlignment.Center), Numeric(price, size, weight, TextAlignment.Left), Numeric(total, size, FontWeights.Bold, TextAlignment.Left) };
