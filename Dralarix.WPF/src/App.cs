@@ -86,9 +86,9 @@ public partial class App : Application
         services.AddDralarixServices();
 
         // Local infrastructure services (wrap presentation concerns behind interfaces).
-        services.AddSingleton<Dralarix.WPF.Infrastructure.ISnackbarService, Dralarix.WPF.Infrastructure.SnackbarService>();
+        services.AddSingleton<ISnackbarService, SnackbarService>();
         services.AddSingleton<LanWebServer>();
-        services.AddSingleton<Dralarix.WPF.Infrastructure.IThemeService, Dralarix.WPF.Infrastructure.ThemeService>();
+        services.AddSingleton<IThemeService, ThemeService>();
 
         // ViewModels (transient so each dialog / page gets a fresh instance).
         services.AddTransient<LoginViewModel>();
